@@ -45,6 +45,14 @@ public sealed class LibraryTrack
         LockReason = lockReason;
     }
 
+    /// <summary>
+    /// The cache store's named form; accessory-only tracks are not kept apart from others.
+    /// </summary>
+    public LibraryTrack(string Id, string Title, string Source, string AudioUrl, bool IsLocal, string? Meta, string? SideLabel, bool IsAccessoryOnly, bool IsLocked = false, string? CreatorSlug = null, string? LockReason = null)
+        : this(Id, Title, Source, AudioUrl, IsLocal, Meta, SideLabel, isLocked: IsLocked, creatorSlug: CreatorSlug, lockReason: LockReason)
+    {
+    }
+
     public string Id { get; }
     public string Title { get; }
     public string Source { get; }

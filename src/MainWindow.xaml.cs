@@ -411,7 +411,8 @@ public partial class MainWindow : Window
                     f.Id?.ToString() ?? f.Code ?? Guid.NewGuid().ToString("N"),
                     string.IsNullOrWhiteSpace(f.Title) ? f.Code ?? "Untitled file" : f.Title!,
                     string.IsNullOrWhiteSpace(f.Level) ? "Hypno Library" : $"Hypno Library | {f.Level}",
-                    f.AudioUrl!))
+                    f.AudioUrl!,
+                    false))
                 .ToList() ?? [];
 
             // On an empty result the current list, including the bundled samples, is kept.
@@ -1279,19 +1280,19 @@ public partial class MainWindow : Window
             "Free Library Sample 1",
             "Bundled demo",
             audioPath,
-            isBundled: true));
+            isLocal: true));
         _libraryTracks.Add(new LibraryTrack(
             "free-chime-2",
             "Free Library Sample 2",
             "Bundled demo",
             audioPath,
-            isBundled: true));
+            isLocal: true));
         _libraryTracks.Add(new LibraryTrack(
             "free-chime-3",
             "Free Library Sample 3",
             "Bundled demo",
             audioPath,
-            isBundled: true));
+            isLocal: true));
     }
 
     /// <summary>

@@ -10,6 +10,7 @@ public sealed class PlaylistTrackViewModel
     public required string AudioUrl { get; init; }
     public required string PlaylistTitle { get; init; }
     public int Order { get; init; }
+    public bool IsLocal { get; init; }
     public string DurationText { get; init; } = "";
 
     public static PlaylistTrackViewModel FromApi(ApiPlaylistTrack track, string playlistTitle)
@@ -39,7 +40,8 @@ public sealed class PlaylistTrackViewModel
             Source = string.IsNullOrWhiteSpace(track.Source) ? "disk playlist track" : track.Source,
             AudioUrl = track.AudioUrl,
             PlaylistTitle = playlistTitle,
-            Order = track.Order
+            Order = track.Order,
+            IsLocal = track.IsLocal
         };
     }
 
@@ -51,6 +53,7 @@ public sealed class PlaylistTrackViewModel
             Id,
             Title,
             $"Playlist: {PlaylistTitle} | Track {Order}",
-            AudioUrl));
+            AudioUrl,
+            IsLocal));
     }
 }

@@ -514,7 +514,7 @@ public partial class PlaylistWindow : Window
     private void LoadPlaylistRow_Click(object sender, RoutedEventArgs e)
     {
         if (sender is Button { Tag: PlaylistRowViewModel { Playlist: { } playlist } })
-            LoadPlaylist(playlist, autoPlay: false);
+            LoadPlaylist(playlist, playIfIdle: false);
     }
 
     private void LoadPlaylist(PlaylistViewModel playlist, bool autoPlay)

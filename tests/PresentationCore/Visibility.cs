@@ -1,0 +1,3 @@
+namespace System.Windows;
+
+public enum Visibility { Visible, Hidden, Collapsed }
