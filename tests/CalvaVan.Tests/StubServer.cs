@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Http.Json;
 
 namespace CalvaVan.Tests;
 
@@ -45,6 +46,19 @@ public sealed class StubServer : IDisposable
     }
 
     public string BaseUrl { get; }
+
+    /// <summary>
+    /// Signs a seeded user in at the stand-in and returns a fresh token.
+    /// </summary>
+    public async Task<string> TokenFor(string login)
+    {
+        using var http = new HttpClient();
+        var pin = Users.First(user => user.Login == login).Pin;
+        using var response = await http.PostAsJsonAsync(BaseUrl + "/api/v1/desktop/auth/login", new { lorvalix_id = login, pin });
+        response.EnsureSuccessStatusCode();
+        var body = await response.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>();
+        return body.GetProperty("token").GetString()!;
+    }
 
     public void Dispose()
     {
