@@ -40,7 +40,7 @@ public partial class AccessNoticeWindow : Window
     /// </summary>
     public static AccessNoticeWindow LorvalixIdRequired(Window owner) =>
         new(
-            title: "BAMBIID REQUIRED",
+            title: "LORVALIXID REQUIRED",
             subtitle: "Secure anonymous login",
             message: "Log in with your LorvalixID and PIN to unlock connected desktop features like creator files, shared session downloads, likes, and private sync.",
             primaryLabel: "Open Settings",

@@ -347,6 +347,7 @@ public static class AudioCacheStore
         // The container is compacted before the loose folder is emptied, so permanent tracks stay
         // in the container.
         ClearTemporaryEntries(root);
+        CacheChanged?.Invoke();
         var cacheFolder = LorvalixContentFolders.AudioCacheFolder(root);
         if (!Directory.Exists(cacheFolder))
         {

@@ -143,6 +143,58 @@ public static class LorvalixContentFolders
         return System.IO.File.GetAttributes(root).HasFlag(System.IO.FileAttributes.Hidden);
     }
 
+    /// <summary>
+    /// Moves or renames the saved content root with everything in it, then saves the new root.
+    /// The new folder must not exist yet. Another drive gets a copy, and the old tree is deleted
+    /// only once the copy is complete. A root that was never created is simply created anew.
+    /// </summary>
+    public static System.String MoveRoot(System.String newRoot)
+    {
+        var settings = DesktopSettingsStore.Load();
+        var oldRoot = System.IO.Path.GetFullPath(System.String.IsNullOrWhiteSpace(settings.ContentRootFolder) ? DefaultRoot : settings.ContentRootFolder);
+        newRoot = System.IO.Path.GetFullPath(newRoot.Trim());
+        if (!System.String.Equals(oldRoot.TrimEnd('\\', '/'), newRoot.TrimEnd('\\', '/'), System.StringComparison.OrdinalIgnoreCase))
+        {
+            if (System.IO.Directory.Exists(newRoot) || System.IO.File.Exists(newRoot))
+            {
+                throw new System.IO.IOException(newRoot + " already exists. Choose a new folder name.");
+            }
+            if (System.IO.Directory.Exists(oldRoot))
+            {
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(newRoot)!);
+                if (System.String.Equals(System.IO.Path.GetPathRoot(oldRoot), System.IO.Path.GetPathRoot(newRoot), System.StringComparison.OrdinalIgnoreCase))
+                {
+                    System.IO.Directory.Move(oldRoot, newRoot);
+                }
+                else
+                {
+                    CopyTree(oldRoot, newRoot);
+                    SetHidden(newRoot, IsHidden(oldRoot));
+                    System.IO.Directory.Delete(oldRoot, true);
+                }
+            }
+        }
+
+        EnsureStructure(newRoot);
+        settings.ContentRootFolder = newRoot;
+        settings.ContentRootConfigured = true;
+        DesktopSettingsStore.Save(settings);
+        return newRoot;
+    }
+
+    private static void CopyTree(System.String source, System.String destination)
+    {
+        System.IO.Directory.CreateDirectory(destination);
+        foreach (var file in System.IO.Directory.EnumerateFiles(source))
+        {
+            System.IO.File.Copy(file, System.IO.Path.Combine(destination, System.IO.Path.GetFileName(file)));
+        }
+        foreach (var folder in System.IO.Directory.EnumerateDirectories(source))
+        {
+            CopyTree(folder, System.IO.Path.Combine(destination, System.IO.Path.GetFileName(folder)));
+        }
+    }
+
     public static System.String AudioFolder(System.String root) => System.IO.Path.Combine(root, "audio");
     public static System.String VideoFolder(System.String root) => System.IO.Path.Combine(root, "video");
     public static System.String VideoClipsFolder(System.String root) => System.IO.Path.Combine(root, "video_clips");
