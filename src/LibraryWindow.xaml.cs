@@ -36,8 +36,8 @@ namespace CalvaVan
         private static readonly (Uri All, Uri Creator)[] LibraryApiEndpoints =
         {
             (
-                new Uri("https://library-api.example/api/v1/desktop/audio/files"),
-                new Uri("https://library-api.example/api/v1/desktop/audio/creator-files")
+                LorvalixApiBase.Resolve(new Uri("https://library-api.example/api/v1/desktop/audio/files")),
+                LorvalixApiBase.Resolve(new Uri("https://library-api.example/api/v1/desktop/audio/creator-files"))
             )
         };
         private readonly WinampPlayerWindow? _playerWindow;

@@ -35,7 +35,7 @@ public partial class MainWindow : Window
     private readonly List<LibraryTrack> _libraryTracks = [];
     private readonly ObservableCollection<PhoneFavoriteLink> _phoneFavoriteLinks = [];
     private int _currentTrackIndex = -1;
-    private const string ApiBaseUrl = "https://library-api.example";
+    private static string ApiBaseUrl => LorvalixApiBase.Resolve("https://library-api.example");
     private readonly HttpClient _http = new();
     private WinampPlayerWindow? _playerWindow;
     private BcqWindow? _bcqWindow;

@@ -27,7 +27,7 @@ public sealed class PlaylistTrackViewModel
             AudioUrl = track.AudioUrl ?? "",
             PlaylistTitle = playlistTitle,
             Order = track.Order ?? 0,
-            DurationText = duration is null ? "" : TimeSpan.FromSeconds(duration.Value).ToString(@"mm\:ss")
+            DurationText = duration is null ? "" : TimeSpan.FromSeconds(duration.Value).ToString(duration >= 3600 ? @"h\:mm\:ss" : @"mm\:ss")
         };
     }
 

@@ -13,7 +13,7 @@ public partial class PlaylistWindow : Window
 {
     private static readonly Uri[] PlaylistApiEndpoints =
     [
-        new("https://playlist-api.example/api/v1/hypno-library/playlists"),
+        LorvalixApiBase.Resolve(new Uri("https://playlist-api.example/api/v1/hypno-library/playlists")),
     ];
 
     private readonly WinampPlayerWindow _playerWindow;
@@ -514,7 +514,7 @@ public partial class PlaylistWindow : Window
     private void LoadPlaylistRow_Click(object sender, RoutedEventArgs e)
     {
         if (sender is Button { Tag: PlaylistRowViewModel { Playlist: { } playlist } })
-            LoadPlaylist(playlist, playIfIdle: false);
+            LoadPlaylist(playlist, autoPlay: false);
     }
 
     private void LoadPlaylist(PlaylistViewModel playlist, bool autoPlay)
@@ -550,9 +550,9 @@ public partial class PlaylistWindow : Window
 
     private void DeletePlaylist_Click(object sender, RoutedEventArgs e)
     {
-        // Delete and visibility act on the selected row, not the clicked row, and only in disk
-        // mode.
-        if (_mode != PlaylistMode.PrivateDisk || PlaylistList.SelectedItem is not PlaylistRowViewModel { Playlist: { } playlist } || string.IsNullOrWhiteSpace(playlist.LocalId))
+        // Delete and visibility act on the clicked row (a row button does not select its row),
+        // and only in disk mode.
+        if (_mode != PlaylistMode.PrivateDisk || sender is not Button { Tag: PlaylistRowViewModel { Playlist: { } playlist } } || string.IsNullOrWhiteSpace(playlist.LocalId))
         { ModeText.Text = "Delete is only available for private disk playlists."; return; }
         LocalPlaylistStore.Delete(playlist.LocalId!);
         LoadPrivatePlaylists();
@@ -560,7 +560,7 @@ public partial class PlaylistWindow : Window
 
     private void ToggleVisibility_Click(object sender, RoutedEventArgs e)
     {
-        if (_mode != PlaylistMode.PrivateDisk || PlaylistList.SelectedItem is not PlaylistRowViewModel { Playlist: { } playlist } || string.IsNullOrWhiteSpace(playlist.LocalId))
+        if (_mode != PlaylistMode.PrivateDisk || sender is not Button { Tag: PlaylistRowViewModel { Playlist: { } playlist } } || string.IsNullOrWhiteSpace(playlist.LocalId))
         { ModeText.Text = "Visibility is only editable for private disk playlists."; return; }
 
         var localPlaylist = LocalPlaylistStore.Get(playlist.LocalId!);
@@ -589,7 +589,7 @@ public partial class PlaylistWindow : Window
     private void AddTrackToQueue(PlaylistTrackViewModel track)
     {
         if (_playerWindow == null) { ModeText.Text = "No player window attached."; return; }
-        _playerWindow.AddTrackToQueue(track.ToLibraryTrack(), autoPlay: false);
+        _playerWindow.AddTrackToQueue(track.ToLibraryTrack(), playIfIdle: false);
         _playerWindow.Activate();
         ModeText.Text = $"Added to queue: {track.Title}";
     }
