@@ -139,6 +139,34 @@ namespace CalvaVan
             return string.IsNullOrWhiteSpace(_loadedLocalPlaylistId) ? null : LocalPlaylistStore.Get(_loadedLocalPlaylistId);
         }
 
+        /// <summary>
+        /// The backend launcher's player: the backend's scripts are queued once the window loads.
+        /// </summary>
+        public WinampPlayerWindow(List<LibraryTrack> library) : this()
+        {
+            Loaded += (_, _) => LoadQueue(library, "Backend scripts");
+        }
+
+        /// <summary>
+        /// The launcher that opens the player is its owner, and the player opens over it.
+        /// </summary>
+        public void ShowForDockHost(Window host)
+        {
+            Owner = host;
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        }
+
+        public async Task LoadBackendScriptsAsync(Action<string> status)
+        {
+            status("Loading backend scripts...");
+            var library = PlayerLibraryService.LoadFromBackendScripts(await BackendScriptService.GetScriptsAsync());
+            if (library.Count > 0)
+            {
+                LoadQueue(library, "Backend scripts");
+            }
+            status(library.Count + " backend script(s) queued.");
+        }
+
         public void SaveQueueAsPlaylist(Window owner)
         {
             if (_queue.Count == 0)

@@ -8,11 +8,11 @@ using System.Windows.Interop;
 
 namespace CalvaVan;
 
-public partial class MainWindow : Window
+public partial class LauncherWindow : Window
 {
     private bool _launching;
 
-    public MainWindow()
+    public LauncherWindow()
     {
         _ = new ObservableCollection<LibraryTrack>();
         InitializeComponent();
@@ -45,15 +45,13 @@ public partial class MainWindow : Window
 
     private async Task TryLaunchAsync()
     {
-        // The busy flag is set only after the await below, so a second call made during that wait
-        // can still get past this check.
         if (_launching)
         {
             return;
         }
 
-        var bs2Waiting = await LocalBackendService.IsZalriMex2RunningAsync();
         _launching = true;
+        var bs2Waiting = await LocalBackendService.IsZalriMex2RunningAsync();
         LaunchButton.IsEnabled = false;
         var settings = DesktopSettingsStore.Load();
         // A missing backend type counts as "bs-ui"; only an exact "bs-mcp" after trimming selects
