@@ -99,7 +99,7 @@ public partial class OnlineSessionsWindow : Window
 
         foreach (var filter in _tags)
         {
-            filter.IsActive = string.Equals(filter.Tag, tag, StringComparison.OrdinalIgnoreCase);
+            filter.IsActive = string.Equals(filter.Tag, string.IsNullOrWhiteSpace(tag) ? "All" : tag, StringComparison.OrdinalIgnoreCase);
         }
 
         // While a download runs, its progress messages own the status line, so the filter text
