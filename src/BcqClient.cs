@@ -10,7 +10,7 @@ namespace CalvaVan;
 
 public sealed class BcqClient : IAsyncDisposable
 {
-    private const string RemoteApi = "https://chat-backend.example/api";
+    private static string RemoteApi => LorvalixApiBase.Resolve("https://chat-backend.example/api");
     private readonly HttpClient _http = new()
     {
         Timeout = TimeSpan.FromSeconds(20),

@@ -128,7 +128,8 @@ public partial class BcqVideoViewerWindow : Window
         try
         {
             StatusText.Text = "Downloading...";
-            var dir = Path.Combine(DesktopSettingsStore.Load().ContentRootFolder, "downloads");
+            var root = DesktopSettingsStore.Load().ContentRootFolder;
+            var dir = Path.Combine(string.IsNullOrWhiteSpace(root) ? "C:\\content" : root, "downloads");
             Directory.CreateDirectory(dir);
             // GetFileName keeps only the last path segment, so a name like "..\x.mp4" is saved as
             // "x.mp4" inside the downloads folder. An existing file with that name is overwritten.
@@ -148,7 +149,8 @@ public partial class BcqVideoViewerWindow : Window
 
     private void OpenFolder_Click(object sender, RoutedEventArgs e)
     {
-        var dir = Path.Combine(DesktopSettingsStore.Load().ContentRootFolder, "downloads");
+        var root = DesktopSettingsStore.Load().ContentRootFolder;
+        var dir = Path.Combine(string.IsNullOrWhiteSpace(root) ? "C:\\content" : root, "downloads");
         Directory.CreateDirectory(dir);
         Process.Start(new ProcessStartInfo(dir) { UseShellExecute = true });
     }
