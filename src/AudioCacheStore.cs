@@ -165,7 +165,8 @@ public static class AudioCacheStore
 
     public static async Task<LibraryTrack> ResolvePlayableTrackAsync(LibraryTrack track)
     {
-        if (track.IsLocal || !IsRemoteHttpTrack(track))
+        // A track listed from the cache already carries the cache host's address.
+        if (track.IsLocal || !IsRemoteHttpTrack(track) || new Uri(track.AudioUrl).Host == CacheHostName)
         {
             return track;
         }
@@ -206,7 +207,7 @@ public static class AudioCacheStore
 
     public static async Task WarmPlayableTrackAsync(LibraryTrack track)
     {
-        if (track.IsLocal || !IsRemoteHttpTrack(track))
+        if (track.IsLocal || !IsRemoteHttpTrack(track) || new Uri(track.AudioUrl).Host == CacheHostName)
         {
             return;
         }
@@ -765,7 +766,7 @@ public static class AudioCacheStore
         return $"{SafeFileName(track.Title)}-{hash}{extension}";
     }
 
-    private static string GuessContentType(string pathOrUrl)
+    public static string GuessContentType(string pathOrUrl)
     {
         return Path.GetExtension(pathOrUrl).ToLowerInvariant() switch
         {

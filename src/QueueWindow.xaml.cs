@@ -97,7 +97,7 @@ public partial class QueueWindow : Window
         }
 
         _playerWindow.SaveQueueAsPlaylist(this);
-        SummaryText.Text = "Queue saved.";
+        SummaryText.Text = "Name the playlist to save it.";
     }
 
     private void QueueList_MouseDoubleClick(object sender, MouseButtonEventArgs e) => PlaySelected();

@@ -139,6 +139,8 @@ public partial class SpectrumAnalyzerWindow : Window
             var slider = new Slider
             {
                 Orientation = Orientation.Vertical,
+                // Values are negated dB, so the top end (Minimum) is +12 dB.
+                IsDirectionReversed = true,
                 Minimum = -12,
                 Maximum = 12,
                 Value = 0,

@@ -1282,12 +1282,15 @@ namespace CalvaVan
             }
             else
             {
-                // When the current track was the one removed, the index stays in place and points
-                // at the item that slid into its slot. It is clamped only when it falls past the
-                // new end.
+                // When the current track was the one removed, the index keeps its slot (one past
+                // the new end when it was last), so the item that slid into the slot plays next.
                 if (currentTrack != null && TryFindQueueTrackIndex(currentTrack, out var currentTrackIndex))
                 {
                     _currentIndex = currentTrackIndex;
+                }
+                else if (currentTrack != null)
+                {
+                    _currentIndex = index;
                 }
                 else if (_currentIndex >= _queue.Count)
                 {
@@ -1517,6 +1520,7 @@ namespace CalvaVan
                 var environmentOptions = new CoreWebView2EnvironmentOptions("--autoplay-policy=no-user-gesture-required");
                 var environment = await CoreWebView2Environment.CreateAsync(userDataFolder: userDataFolder, options: environmentOptions);
                 await WaveView.EnsureCoreWebView2Async(environment);
+                AudioCacheHttpServer.Attach(WaveView.CoreWebView2);
                 WaveView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
                 WaveView.CoreWebView2.Settings.AreDevToolsEnabled = true;
                 WaveView.CoreWebView2.WebMessageReceived += WaveView_WebMessageReceived;
@@ -1848,9 +1852,10 @@ namespace CalvaVan
                     break;
             }
         }
-        private void SetStatus(string status)
+        public void SetStatus(string status)
         {
             _statusText = status;
+            StatusText.Text = "PLAYER | " + status;
         }
 
         private void UpdateToggleButtons()
@@ -1914,11 +1919,18 @@ namespace CalvaVan
             {
                 _currentIndex = currentTrackIndex;
             }
+            else if (currentTrack != null && _currentIndex >= 0)
+            {
+                // The loaded track was removed from the queue and the index kept its slot, so the
+                // item now in that slot comes next.
+                _currentIndex--;
+            }
 
             // At the end of the queue, playback stops and nothing wraps around to the start.
             if (_currentIndex + 1 >= _queue.Count)
             {
                 SetPlaybackActive(false);
+                PostToWave(new { command = "stop" });
                 RefreshQueueWindow();
                 return;
             }
