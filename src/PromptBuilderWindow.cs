@@ -16,7 +16,7 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using MessageBox = System.Windows.MessageBox;
 namespace CalvaVan;
-public class PromptBuilderWindow : System.Windows.Window, System.ComponentModel.INotifyPropertyChanged, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+public partial class PromptBuilderWindow : System.Windows.Window, System.ComponentModel.INotifyPropertyChanged
 {
  private PromptGeneratedPreviewWindow? _generatedPreviewWindow;
  private readonly System.Windows.Threading.DispatcherTimer _previewTimer;
@@ -24,18 +24,6 @@ public class PromptBuilderWindow : System.Windows.Window, System.ComponentModel.
  private int _previewMediaIndex;
  private bool _isPreviewPlaying;
  private PromptBuilderLine? _selectedLine;
- internal System.Windows.Controls.TextBlock? TotalTimeText;
- internal System.Windows.Controls.MediaElement? PreviewPlayer;
- internal System.Windows.Controls.TextBlock? PreviewPromptText;
- internal System.Windows.Controls.TextBlock? PreviewEmptyText;
- internal System.Windows.Controls.Button? PreviewPlayButton;
- internal System.Windows.Controls.TextBlock? PreviewTimeText;
- internal System.Windows.Controls.ItemsControl? PromptRows;
- internal System.Windows.Controls.TextBlock? TimelineRangeText;
- internal System.Windows.Controls.Canvas? TimelineCanvas;
- internal System.Windows.Shapes.Line? TimelinePlayhead;
- internal System.Windows.Controls.TextBlock? StatusText;
- private bool _contentLoaded;
  public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
  public ObservableCollection<PromptBuilderLine> Rows { get; } = [];
 
@@ -396,7 +384,7 @@ public class PromptBuilderWindow : System.Windows.Window, System.ComponentModel.
   TimelineCanvas.Children.Add(new System.Windows.Shapes.Line { X1 = 0.0, X2 = width, Y1 = 38.0, Y2 = 38.0, Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(102, 255, 20, 147)), StrokeThickness = 1.0 });
   foreach (PromptBuilderLine row in Rows.Where((row) => !string.IsNullOrWhiteSpace(row.Text))) {
    double start = Math.Clamp(ParseTime(row.Start), 0.0, duration);
-   double end = Math.Clamp(ParseTime(row.End), start + 0.25, duration);
+   double end = Math.Min(Math.Max(ParseTime(row.End), start + 0.25), duration);
    double left = start / duration * width;
    double blockWidth = Math.Max(12.0, (end - start) / duration * width);
    Border border = new Border {
@@ -567,121 +555,5 @@ public class PromptBuilderWindow : System.Windows.Window, System.ComponentModel.
 
  protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) {
   this.PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
- }
-
- [System.Diagnostics.DebuggerNonUserCode]
- [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "8.0.30.0")]
- public void InitializeComponent() {
-  if (_contentLoaded) {
-   return;
-  }
-  _contentLoaded = true;
-  Uri resourceLocator = new Uri("/CalvaVan;V1.0.3.0;component/promptbuilderwindow.xaml", UriKind.Relative);
-  System.Windows.Application.LoadComponent(this, resourceLocator);
- }
-
- [System.Diagnostics.DebuggerNonUserCode]
- [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "8.0.30.0")]
- [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
- void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-  switch (connectionId) {
-  case 1: {
-   ((PromptBuilderWindow)target).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(Window_MouseLeftButtonDown);
-   break;
-  }
-  case 2: {
-   ((System.Windows.Controls.Button)target).Click += Close_Click;
-   break;
-  }
-  case 3: {
-   TotalTimeText = (System.Windows.Controls.TextBlock)target;
-   break;
-  }
-  case 4: {
-   PreviewPlayer = (System.Windows.Controls.MediaElement)target;
-   PreviewPlayer.MediaOpened += PreviewPlayer_MediaOpened;
-   PreviewPlayer.MediaEnded += PreviewPlayer_MediaEnded;
-   break;
-  }
-  case 5: {
-   PreviewPromptText = (System.Windows.Controls.TextBlock)target;
-   break;
-  }
-  case 6: {
-   PreviewEmptyText = (System.Windows.Controls.TextBlock)target;
-   break;
-  }
-  case 7: {
-   ((System.Windows.Controls.Button)target).Click += LoadVideo_Click;
-   break;
-  }
-  case 8: {
-   ((System.Windows.Controls.Button)target).Click += LoadClips_Click;
-   break;
-  }
-  case 9: {
-   PreviewPlayButton = (System.Windows.Controls.Button)target;
-   PreviewPlayButton.Click += PreviewPlay_Click;
-   break;
-  }
-  case 10: {
-   PreviewTimeText = (System.Windows.Controls.TextBlock)target;
-   break;
-  }
-  case 11: {
-   ((System.Windows.Controls.Button)target).Click += AddLine_Click;
-   break;
-  }
-  case 12: {
-   PromptRows = (System.Windows.Controls.ItemsControl)target;
-   break;
-  }
-  case 16: {
-   ((System.Windows.Controls.Button)target).Click += AddLine_Click;
-   break;
-  }
-  case 17: {
-   TimelineRangeText = (System.Windows.Controls.TextBlock)target;
-   break;
-  }
-  case 18: {
-   TimelineCanvas = (System.Windows.Controls.Canvas)target;
-   TimelineCanvas.MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(TimelineCanvas_MouseLeftButtonDown);
-   TimelineCanvas.SizeChanged += new System.Windows.SizeChangedEventHandler(TimelineCanvas_SizeChanged);
-   break;
-  }
-  case 19: {
-   TimelinePlayhead = (System.Windows.Shapes.Line)target;
-   break;
-  }
-  case 20: {
-   StatusText = (System.Windows.Controls.TextBlock)target;
-   break;
-  }
-  default: {
-   _contentLoaded = true;
-   break;
-  }
-  }
- }
-
- [System.Diagnostics.DebuggerNonUserCode]
- [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "8.0.30.0")]
- [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
- void System.Windows.Markup.IStyleConnector.Connect(int connectionId, object target) {
-  switch (connectionId) {
-  case 13: {
-   ((System.Windows.Controls.Button)target).Click += InsertBefore_Click;
-   break;
-  }
-  case 14: {
-   ((System.Windows.Controls.Border)target).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(PromptRow_Click);
-   break;
-  }
-  case 15: {
-   ((System.Windows.Controls.Button)target).Click += DeleteLine_Click;
-   break;
-  }
-  }
  }
 }

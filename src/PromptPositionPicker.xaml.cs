@@ -69,7 +69,7 @@ public partial class PromptPositionPicker : UserControl
     /// </summary>
     private void RefreshButtons()
     {
-        foreach (var button in FindButtons(this))
+        foreach (var button in FindButtons(PickerPopup.Child))
         {
             var selected = string.Equals(button.Tag as string, SelectedPosition, StringComparison.OrdinalIgnoreCase);
             button.Background = selected
