@@ -330,6 +330,8 @@ public partial class MainWindow : Window
         }
         else
         {
+            // A panic hide hides the window without closing it.
+            _settingsWindow.Show();
             _settingsWindow.Activate();
         }
 
@@ -1168,6 +1170,10 @@ public partial class MainWindow : Window
             return;
         }
 
+        // The samples play in the panel's own player, which shows their list.
+        _mode = CompanionMode.Player;
+        _isPanelOpen = true;
+        ApplyPanelState();
         LibraryList.SelectedIndex = 0;
         PlayTrack(0);
     }
