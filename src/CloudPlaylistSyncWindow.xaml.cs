@@ -110,13 +110,14 @@ public sealed class CloudPlaylistPreview
                         candidate.Id.Equals(track.Id, StringComparison.OrdinalIgnoreCase));
                     if (cataloguedTrack is null)
                         return CloudPlaylistPreviewTrack.Excluded(track.Title, "Not a registered HypnoLibrary track");
-                    // A creator track is kept only if its id parses as an integer; non-numeric
-                    // creator ids are excluded.
-                    if (!int.TryParse(track.Id, out _) &&
-                        cataloguedTrack.Source.Equals("creator", StringComparison.OrdinalIgnoreCase))
+                    // The request carries the id as an integer, so a track is kept only if its id
+                    // parses as one; a non-numeric creator id is a creator audio pairing.
+                    if (!int.TryParse(track.Id, out _))
                         return CloudPlaylistPreviewTrack.Excluded(
                             track.Title,
-                            "Creator audio pairing is not supported online yet");
+                            cataloguedTrack.Source.Equals("creator", StringComparison.OrdinalIgnoreCase)
+                                ? "Creator audio pairing is not supported online yet"
+                                : "Not a registered HypnoLibrary track");
                     return CloudPlaylistPreviewTrack.Included(track.Title);
                 })
                 .ToList(),

@@ -771,6 +771,12 @@ namespace CalvaVan
 
         private void AddTrackToQueue(LibraryTrack track)
         {
+            // A placeholder row ("No files in this folder.") has no audio to queue.
+            if (track.IsPlaceholder)
+            {
+                return;
+            }
+
             if (track.IsFolder)
             {
                 ToggleLocalFolder(track);

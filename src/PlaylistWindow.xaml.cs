@@ -212,8 +212,8 @@ public partial class PlaylistWindow : Window
 
     private async void SaveOnline_Click(object sender, RoutedEventArgs e)
     {
-        // Only disk playlists with a local id can be published; the button is present on every
-        // row, so clicks on other rows are ignored here.
+        // Only disk playlists with a local id can be published; the button shows only on their
+        // rows.
         if (sender is not Button { Tag: PlaylistRowViewModel { Playlist.IsLocal: true, Playlist.LocalId: not null } row })
             return;
 

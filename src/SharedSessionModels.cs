@@ -216,7 +216,7 @@ public sealed class SharedSessionViewModel : INotifyPropertyChanged
         }
     }
 
-    public string AccessLabel => IsDemo ? "FREE" : "BAMBIID";
+    public string AccessLabel => IsDemo ? "FREE" : "LORVALIXID";
 
     public Visibility DemoLabelVisibility => IsDemo ? Visibility.Visible : Visibility.Collapsed;
 
