@@ -236,6 +236,7 @@ public partial class OnlineSessionsWindow : Window
             var progress = new Progress<OperationProgress>(p =>
             {
                 StatusText.Text = p.Message;
+                (Application.Current.MainWindow as MainWindow)?.SetOnlineSessionDownloadProgress(true, p.Percent);
             });
 
             StatusText.Text = "Checking session...";
@@ -261,8 +262,9 @@ public partial class OnlineSessionsWindow : Window
         finally
         {
             // Cleared in finally so a failed download does not block later filter messages in the
-            // status line.
+            // status line, nor leave the rail's badge showing progress.
             _isDownloading = false;
+            (Application.Current.MainWindow as MainWindow)?.SetOnlineSessionDownloadProgress(false);
         }
     }
 
