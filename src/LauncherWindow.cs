@@ -21,7 +21,24 @@ public partial class LauncherWindow : Window
 
     private void Launch_Click(object sender, RoutedEventArgs e)
     {
+        // A player of this launcher hidden with "_" is shown again instead of a second launch.
+        if (OwnedWindows.OfType<WinampPlayerWindow>().FirstOrDefault(player => !player.IsPlayerVisible) is { } hidden)
+        {
+            Hide();
+            hidden.RestorePlayerAndPanes();
+            return;
+        }
+
         _ = TryLaunchAsync();
+    }
+
+    /// <summary>
+    /// The player this launcher opened was hidden: the launcher shows again as the way back.
+    /// </summary>
+    public void ShowForHiddenPlayer()
+    {
+        StatusText.Text = "Player hidden. Launch shows it again.";
+        Show();
     }
 
     private void Close_Click(object sender, RoutedEventArgs e)

@@ -521,6 +521,9 @@ namespace CalvaVan
             _pendingTrack = track;
             SetTransportState(null);
             SetPlaybackActive(false);
+            // The page stops the track it still holds, so it neither plays on under the new one
+            // nor ends into the queue.
+            PostToWave(new { command = "stop" });
 
             if (play)
             {
@@ -1318,7 +1321,8 @@ namespace CalvaVan
                 }
                 else if (currentTrack != null)
                 {
-                    _currentIndex = index;
+                    // The slot moves back only when an item before it goes.
+                    _currentIndex -= index < _currentIndex ? 1 : 0;
                 }
                 else if (_currentIndex >= _queue.Count)
                 {
@@ -1975,6 +1979,12 @@ namespace CalvaVan
             {
                 main.KeepLauncherOnTop();
             }
+            else if (_isHiddenByLauncher && Owner is LauncherWindow launcher)
+            {
+                // The backend launcher hid itself when it opened this player; it comes back so
+                // its Launch button can show the hidden player again.
+                launcher.ShowForHiddenPlayer();
+            }
         }
 
         private void BringVisibleToolWindowsToFront()
@@ -2101,6 +2111,8 @@ namespace CalvaVan
                         EnsureDesktopOverlay();
                         _desktopOverlayWindow?.ApplySettings(_overlaySettings);
                         _desktopOverlayWindow?.SetPlaybackActive(true);
+                        // Hidden, the overlay keeps its visuals but not its video and video sound.
+                        _desktopOverlayWindow?.StopBackgroundMedia();
                     }
                     BringLauncherToFront();
                     return;
