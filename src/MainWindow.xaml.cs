@@ -788,7 +788,11 @@ public partial class MainWindow : Window
             }
         }
 
-        _playerWindow?.PanicPauseAndHide();
+        // A player opened from the backend launcher is paused and hidden too.
+        foreach (var player in Application.Current.Windows.OfType<WinampPlayerWindow>())
+        {
+            player.PanicPauseAndHide();
+        }
         if (_settingsWindow is not null && _settingsWindow.IsLoaded)
         {
             _settingsWindow.Hide();
