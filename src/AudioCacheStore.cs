@@ -207,7 +207,7 @@ public static class AudioCacheStore
 
     public static async Task WarmPlayableTrackAsync(LibraryTrack track)
     {
-        if (track.IsLocal || !IsRemoteHttpTrack(track) || new Uri(track.AudioUrl).Host == CacheHostName)
+        if (track.IsLocal || !IsRemoteHttpTrack(track))
         {
             return;
         }
