@@ -21,11 +21,6 @@ public static class LorvalixSessionBundleExporter
     private const string ClipEntries = "media/video_clips/";
     private const string PromptEntries = "media/prompts/";
 
-    /// <summary>
-    /// The overlay pane's video extensions; other files in a clip folder stay out of the bundle.
-    /// </summary>
-    private static readonly string[] ClipExtensions = { ".mp4", ".webm", ".mov", ".m4v" };
-
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
@@ -191,8 +186,8 @@ public static class LorvalixSessionBundleExporter
             if (Directory.Exists(clipFolder))
             {
                 var name = Path.GetFileName(clipFolder);
-                media.AddRange(Directory.EnumerateFiles(clipFolder, "*", SearchOption.AllDirectories)
-                    .Where(file => ClipExtensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase))
+                // The clips the overlay plays from that folder; other files stay out of the bundle.
+                media.AddRange(OverlayClips.Find(clipFolder, shuffle: false)
                     .Select(file => ($"{ClipEntries}{name}/{Path.GetRelativePath(clipFolder, file).Replace('\\', '/')}", file)));
                 copy.BackgroundVideoClipFolder = ClipEntries + name;
             }
