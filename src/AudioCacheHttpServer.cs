@@ -15,10 +15,10 @@ public static class AudioCacheHttpServer
     private const string LocalPrefix = "/local/";
 
     public static string GetAudioUrl(string key)
-        => $"http://{AudioCacheStore.CacheHostName}/audio/{Uri.EscapeDataString(key)}";
+        => $"http://{AudioCacheStore.CacheHostName}{AudioPrefix}{Uri.EscapeDataString(key)}";
 
     public static string GetLocalAudioUrl(string path)
-        => $"http://{AudioCacheStore.CacheHostName}/local/{Uri.EscapeDataString(Path.GetFullPath(path))}";
+        => $"http://{AudioCacheStore.CacheHostName}{LocalPrefix}{Uri.EscapeDataString(Path.GetFullPath(path))}";
 
     /// <summary>
     /// Serves the host to one web view: bytes are read off the UI thread, the response is made on
