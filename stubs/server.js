@@ -91,8 +91,11 @@ function createApp() {
     },
 
     json(res, status, body) {
-      const data = Buffer.from(JSON.stringify(body));
-      res.writeHead(status, { 'Content-Type': 'application/json; charset=utf-8', 'Content-Length': data.length });
+      app.send(res, status, 'application/json; charset=utf-8', Buffer.from(JSON.stringify(body)));
+    },
+
+    send(res, status, contentType, data) {
+      res.writeHead(status, { 'Content-Type': contentType, 'Content-Length': data.length });
       res.end(data);
     },
 
@@ -161,8 +164,7 @@ function createApp() {
   app.route('GET', '/files/:id/:name', (req, res, ctx) => {
     const file = files.get(ctx.params.id);
     if (!file) throw new HttpError(404, 'No such file.', 'not_found');
-    res.writeHead(200, { 'Content-Type': file.contentType, 'Content-Length': file.data.length });
-    res.end(file.data);
+    app.send(res, 200, file.contentType, file.data);
   });
 
   app.handle = async (req, res) => {

@@ -32,9 +32,7 @@ module.exports = (app) => {
   app.route('GET', '/api/scripts/:id/audio', (req, res, ctx) => {
     const script = scripts().find(s => s.id === ctx.params.id);
     if (!script) throw new app.HttpError(404, 'No such script.', 'not_found');
-    const data = fs.readFileSync(script.file);
-    res.writeHead(200, { 'Content-Type': AUDIO_TYPES[path.extname(script.file).toLowerCase()], 'Content-Length': data.length });
-    res.end(data);
+    app.send(res, 200, AUDIO_TYPES[path.extname(script.file).toLowerCase()], fs.readFileSync(script.file));
   });
 
   app.route('POST', '/api/session/login', (req, res, ctx) => {

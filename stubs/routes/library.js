@@ -66,8 +66,7 @@ module.exports = (app) => {
   app.route('GET', '/media/audio/:name', (req, res, ctx) => {
     const file = byId.get(Number.parseInt(ctx.params.name, 10));
     if (!file || file.locked) throw new app.HttpError(404, 'No such audio file.', 'not_found');
-    res.writeHead(200, { 'Content-Type': 'audio/wav', 'Content-Length': file.audio.length });
-    res.end(file.audio);
+    app.send(res, 200, 'audio/wav', file.audio);
   });
 
   const playlists = [];

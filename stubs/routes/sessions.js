@@ -80,8 +80,7 @@ module.exports = (app) => {
     if (!session.is_demo) app.requireUser(ctx);
     const file = app.storedFile(session.fileUrl);
     session.download_count++;
-    res.writeHead(200, { 'Content-Type': file.contentType, 'Content-Length': file.data.length });
-    res.end(file.data);
+    app.send(res, 200, file.contentType, file.data);
   });
 
   const setLike = liked => (req, res, ctx) => {
