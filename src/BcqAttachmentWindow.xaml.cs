@@ -33,7 +33,9 @@ public partial class BcqAttachmentWindow : Window
         Loaded += (_, _) =>
         {
             if (_paths.Count == 0)
+            {
                 AddFiles_Click(this, new RoutedEventArgs());
+            }
         };
     }
 
@@ -47,9 +49,13 @@ public partial class BcqAttachmentWindow : Window
         {
             var refusal = Refusal(path);
             if (refusal is null)
+            {
                 _paths.Add(path);
+            }
             else
+            {
                 StatusText.Text = refusal;
+            }
         }
     }
 
@@ -58,15 +64,25 @@ public partial class BcqAttachmentWindow : Window
         var name = Path.GetFileName(path);
         var size = new FileInfo(path).Length;
         if (_paths.Contains(path))
+        {
             return $"{name} is already attached.";
+        }
         if (_paths.Count >= MaxFiles)
+        {
             return $"Up to {MaxFiles} files can be sent in one message.";
+        }
         if (BlockedExtensions.Contains(Path.GetExtension(path)))
+        {
             return $"{name} is blocked: executables, scripts, shortcuts, installers and macro-enabled documents can't be sent.";
+        }
         if (size > MaxFileBytes)
+        {
             return $"{name} is larger than 512 MB.";
+        }
         if (_paths.Sum(item => new FileInfo(item).Length) + size > MaxMessageBytes)
+        {
             return $"{name} would take the message over 1 GB.";
+        }
         return null;
     }
 
@@ -83,7 +99,9 @@ public partial class BcqAttachmentWindow : Window
     private void Remove_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as FrameworkElement)?.Tag is string path)
+        {
             _paths.Remove(path);
+        }
     }
 
     private void Attach_Click(object sender, RoutedEventArgs e)

@@ -79,6 +79,10 @@ public partial class BcqRoomWindow : Window
     /// Stores the attachment allow download value.
     /// </summary>
     private bool _attachmentAllowDownload = true;
+    /// <summary>
+    /// Set while the last load of the messages failed; BCQ's next ready event loads them again.
+    /// </summary>
+    private bool _loadFailed;
 
     /// <summary>
     /// Initializes a new instance of the BcqRoomWindow class.
@@ -129,6 +133,7 @@ public partial class BcqRoomWindow : Window
     private async Task LoadMessagesAsync()
     {
         SetRoomConnectionState("CONNECTING", "Connecting to this BCQ conversation...", true);
+        _loadFailed = false;
         try
         {
             var loaded = await _client.GetMessagesAsync(_encodedUser, _conversation.Id, _token);
@@ -149,7 +154,22 @@ public partial class BcqRoomWindow : Window
         {
             // On failure the overlay stays visible without the spinner and shows the error text.
             SetRoomConnectionState("CONNECTION FAILED", "Unable to load this conversation. Retrying when BCQ reconnects. " + ex.Message, false);
+            _loadFailed = true;
         }
+    }
+
+    /// <summary>
+    /// Loads the messages again after a failed load; what arrived meanwhile comes with them.
+    /// </summary>
+    public async Task RetryFailedLoadAsync()
+    {
+        if (!_loadFailed)
+        {
+            return;
+        }
+        _messages.Clear();
+        _lastMessageDate = null;
+        await LoadMessagesAsync();
     }
 
     /// <summary>

@@ -41,14 +41,24 @@ public partial class BcqWindow : Window
         _client.PresenceUpdated += identity => Dispatcher.InvokeAsync(() => PresenceUpdated(identity));
         _client.ConversationUpdated += conversation => Dispatcher.InvokeAsync(() => ConversationUpdatedAsync(conversation));
         _client.ConnectionStatusChanged += status => Dispatcher.InvokeAsync(() => StatusText.Text = status == "Connected" ? "" : "BCQ is offline. Reconnecting...");
-        // bcq_ready follows every (re)connect: unread counts may have changed meanwhile.
-        _client.SessionReady += () => Dispatcher.InvokeAsync(RefreshAsync);
+        _client.SessionReady += () => Dispatcher.InvokeAsync(ReadyAsync);
         // The rail's first Show comes before Loaded and starts quietly; a later Show without a
         // session asks for the LorvalixID.
         IsVisibleChanged += async (_, _) =>
         {
             if (IsVisible && _session is null && !_starting)
+            {
                 await StartAsync(IsLoaded);
+            }
+        };
+        // Chat clicked again while this window shows (after signing in from its notice): Show
+        // changes nothing, activation starts it.
+        Activated += async (_, _) =>
+        {
+            if (_session is null && !_starting)
+            {
+                await StartAsync(false);
+            }
         };
         Closed += (_, _) => _ = _client.DisposeAsync().AsTask();
     }
@@ -65,7 +75,9 @@ public partial class BcqWindow : Window
         {
             StatusText.Text = "Sign in with your LorvalixID to use BCQ.";
             if (askForLogin)
+            {
                 AccessNoticeWindow.LorvalixIdRequired(this).Show();
+            }
             return;
         }
 
@@ -117,7 +129,9 @@ public partial class BcqWindow : Window
     private async Task RefreshAsync()
     {
         if (_session is null)
+        {
             return;
+        }
         try
         {
             ShowConversations(await _client.GetOverviewAsync(_encodedUser, _token));
@@ -125,6 +139,19 @@ public partial class BcqWindow : Window
         catch (Exception error)
         {
             StatusText.Text = error.Message;
+        }
+    }
+
+    /// <summary>
+    /// bcq_ready follows every (re)connect: unread counts may have changed meanwhile, and rooms
+    /// whose messages failed to load load them again.
+    /// </summary>
+    private async Task ReadyAsync()
+    {
+        await RefreshAsync();
+        foreach (var room in _rooms.Values.ToList())
+        {
+            await room.RetryFailedLoadAsync();
         }
     }
 
@@ -143,7 +170,9 @@ public partial class BcqWindow : Window
             return;
         }
         if (message.SenderIdentity?.UserId == _session?.UserId)
+        {
             return;
+        }
         if (room?.IsVisible == true)
         {
             await MarkReadAsync(conversation);
@@ -151,18 +180,24 @@ public partial class BcqWindow : Window
         }
         conversation.UnreadCount++;
         if (!conversation.IsNotificationMuted)
+        {
             System.Media.SystemSounds.Asterisk.Play();
+        }
         RaiseTotalUnread();
     }
 
     private void PresenceUpdated(BcqIdentity identity)
     {
         if (_session?.Identity is { } own && own.UserId == identity.UserId)
+        {
             own.Availability = identity.Availability;
+        }
         foreach (var conversation in _conversations)
         {
             if (conversation.DirectContact?.Identity is { } other && other.UserId == identity.UserId)
+            {
                 other.Availability = identity.Availability;
+            }
         }
         ShowConversations(_conversations.ToList());
     }
@@ -171,9 +206,13 @@ public partial class BcqWindow : Window
     {
         var existing = _conversations.FirstOrDefault(item => item.Id == updated.Id);
         if (existing is null)
+        {
             await RefreshAsync();
+        }
         else
+        {
             existing.ApplyRoomDetails(updated);
+        }
     }
 
     /// <summary>
@@ -182,7 +221,9 @@ public partial class BcqWindow : Window
     private async void OpenConversation(BcqConversation conversation)
     {
         if (_session is null)
+        {
             return;
+        }
         var listed = _conversations.FirstOrDefault(item => item.Id == conversation.Id);
         if (listed is null)
         {
@@ -228,7 +269,9 @@ public partial class BcqWindow : Window
     private void ContactSaved(BcqContact contact)
     {
         foreach (var conversation in _conversations.Where(item => item.DirectContact?.EffectiveUserId == contact.EffectiveUserId))
+        {
             conversation.SetDirectContact(contact);
+        }
     }
 
     private void RoomSaved(BcqConversation room) =>
@@ -238,7 +281,9 @@ public partial class BcqWindow : Window
     {
         _conversations.Remove(conversation);
         if (_rooms.TryGetValue(conversation.Id, out var room))
+        {
             room.Close();
+        }
         RaiseTotalUnread();
     }
 
@@ -275,13 +320,17 @@ public partial class BcqWindow : Window
     private void Action_Click(object sender, RoutedEventArgs e)
     {
         if (sender is Button { Tag: string kind })
+        {
             ShowAction(Enum.Parse<BcqActionKind>(kind));
+        }
     }
 
     private void Conversation_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
         if (sender is FrameworkElement { Tag: BcqConversation conversation })
+        {
             OpenConversation(conversation);
+        }
     }
 
     private static BcqConversation? RowOf(object sender) => (sender as FrameworkElement)?.Tag as BcqConversation;
@@ -289,24 +338,34 @@ public partial class BcqWindow : Window
     private void Mute_Click(object sender, RoutedEventArgs e)
     {
         if (RowOf(sender) is not { } conversation)
+        {
             return;
+        }
         conversation.SetNotificationMuted(!conversation.IsNotificationMuted);
         if (conversation.IsNotificationMuted)
+        {
             _mutedConversations.Add(conversation.Id);
+        }
         else
+        {
             _mutedConversations.Remove(conversation.Id);
+        }
     }
 
     private void EditRoom_Click(object sender, RoutedEventArgs e)
     {
         if (RowOf(sender) is { } conversation)
+        {
             ShowAction(BcqActionKind.EditRoom, room: conversation);
+        }
     }
 
     private void LeaveRoom_Click(object sender, RoutedEventArgs e)
     {
         if (RowOf(sender) is not { RoomNumber: { } number } conversation)
+        {
             return;
+        }
         new AccessNoticeWindow("LEAVE ROOM", conversation.DisplayName, "Leave this room? You can join again with its room ID.", "Leave", async () =>
         {
             try
@@ -324,13 +383,17 @@ public partial class BcqWindow : Window
     private void Contact_Click(object sender, RoutedEventArgs e)
     {
         if (RowOf(sender) is { DirectContact: { } contact })
+        {
             ShowAction(BcqActionKind.AddContact, contact: contact);
+        }
     }
 
     private async void HideDirect_Click(object sender, RoutedEventArgs e)
     {
         if (RowOf(sender) is not { } conversation)
+        {
             return;
+        }
         try
         {
             await _client.HideDirectAsync(_encodedUser, conversation.Id, _token);
@@ -345,7 +408,9 @@ public partial class BcqWindow : Window
     private void CopyNumber_Click(object sender, RoutedEventArgs e)
     {
         if (_session?.Identity is not { } identity)
+        {
             return;
+        }
         Clipboard.SetText(identity.BcqNumber.ToString());
         new BcqCopyNoticeWindow { Owner = this }.Show();
     }
@@ -353,7 +418,9 @@ public partial class BcqWindow : Window
     private void Availability_Click(object sender, RoutedEventArgs e)
     {
         if (_session?.Identity is not { } identity)
+        {
             return;
+        }
         var menu = new ContextMenu
         {
             PlacementTarget = (Button)sender,

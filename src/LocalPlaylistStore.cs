@@ -129,6 +129,56 @@ public static class LocalPlaylistStore
         }
     }
 
+    /// <summary>
+    /// After the content root moved, local tracks saved under the old root point at the same files
+    /// under the new one, in each .bsp file and in the shared list. Nothing else changes.
+    /// </summary>
+    public static void RebaseLocalTracks(string oldRoot, string newRoot)
+    {
+        foreach (var file in Directory.EnumerateFiles(PlaylistFolder, "*.bsp"))
+        {
+            try
+            {
+                var playlist = JsonSerializer.Deserialize<LocalPlaylist>(File.ReadAllText(file), JsonOptions);
+                if (playlist != null)
+                {
+                    RebaseLocalTracks(playlist.Tracks, oldRoot, newRoot);
+                    File.WriteAllText(file, JsonSerializer.Serialize(playlist, JsonOptions));
+                }
+            }
+            catch
+            {
+                // Ignore corrupt playlist files.
+            }
+        }
+
+        if (File.Exists(StorePath))
+        {
+            try
+            {
+                var legacy = JsonSerializer.Deserialize<List<LocalPlaylist>>(File.ReadAllText(StorePath), JsonOptions)
+                             ?? new List<LocalPlaylist>();
+                RebaseLocalTracks(legacy.SelectMany(playlist => playlist.Tracks), oldRoot, newRoot);
+                File.WriteAllText(StorePath, JsonSerializer.Serialize(legacy, JsonOptions));
+            }
+            catch
+            {
+                // Ignore legacy migration errors.
+            }
+        }
+    }
+
+    private static void RebaseLocalTracks(IEnumerable<LocalPlaylistTrack> tracks, string oldRoot, string newRoot)
+    {
+        foreach (var track in tracks.Where(track => track.IsLocal))
+        {
+            var audio = LorvalixContentFolders.RebasePath(track.AudioUrl, oldRoot, newRoot);
+            // Disk tracks are keyed "local:" + path (Files pane), so the key follows the new path.
+            track.Id = audio != track.AudioUrl && track.Id.StartsWith("local:", StringComparison.Ordinal) ? "local:" + audio : track.Id;
+            track.AudioUrl = audio;
+        }
+    }
+
     private static List<LocalPlaylist> LoadFromPlaylistFolder()
     {
         var playlists = new List<LocalPlaylist>();

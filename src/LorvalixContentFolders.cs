@@ -147,6 +147,8 @@ public static class LorvalixContentFolders
     /// Moves or renames the saved content root with everything in it, then saves the new root.
     /// The new folder must not exist yet. Another drive gets a copy, and the old tree is deleted
     /// only once the copy is complete. A root that was never created is simply created anew.
+    /// Paths saved into the old root (overlay settings, local tracks of disk playlists) then point
+    /// at the same files under the new one.
     /// </summary>
     public static System.String MoveRoot(System.String newRoot)
     {
@@ -179,7 +181,34 @@ public static class LorvalixContentFolders
         settings.ContentRootFolder = newRoot;
         settings.ContentRootConfigured = true;
         DesktopSettingsStore.Save(settings);
+
+        var overlay = OverlaySettingsStore.Load();
+        var overlayPaths = (overlay.BackgroundImagePath, overlay.BackgroundVideoPath, overlay.BackgroundVideoClipFolder, overlay.PromptFilePath);
+        overlay.BackgroundImagePath = RebasePath(overlay.BackgroundImagePath, oldRoot, newRoot);
+        overlay.BackgroundVideoPath = RebasePath(overlay.BackgroundVideoPath, oldRoot, newRoot);
+        overlay.BackgroundVideoClipFolder = RebasePath(overlay.BackgroundVideoClipFolder, oldRoot, newRoot);
+        overlay.PromptFilePath = RebasePath(overlay.PromptFilePath, oldRoot, newRoot);
+        if (overlayPaths != (overlay.BackgroundImagePath, overlay.BackgroundVideoPath, overlay.BackgroundVideoClipFolder, overlay.PromptFilePath))
+        {
+            OverlaySettingsStore.Save(overlay);
+        }
+        LocalPlaylistStore.RebaseLocalTracks(oldRoot, newRoot);
         return newRoot;
+    }
+
+    /// <summary>
+    /// A path inside the old root becomes the same path inside the new root; any other value is
+    /// returned as it is.
+    /// </summary>
+    public static System.String RebasePath(System.String path, System.String oldRoot, System.String newRoot)
+    {
+        var prefix = oldRoot.TrimEnd('\\', '/');
+        if (System.String.IsNullOrWhiteSpace(path) || !path.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase)
+            || (path.Length > prefix.Length && path[prefix.Length] is not ('\\' or '/')))
+        {
+            return path;
+        }
+        return newRoot.TrimEnd('\\', '/') + path[prefix.Length..];
     }
 
     private static void CopyTree(System.String source, System.String destination)

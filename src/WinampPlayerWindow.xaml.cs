@@ -58,6 +58,11 @@ namespace CalvaVan
             LocationChanged += (_, _) => ArrangeChildWindows();
             Closed += (_, _) =>
             {
+                // The page's sound lives as long as its web view, which nothing else disposes; later
+                // posts from pending work find the page gone.
+                PostToWave(new { command = "stop" });
+                _waveReady = false;
+                WaveView.Dispose();
                 CloseChildPanes();
                 CloseDesktopOverlay();
             };
@@ -1371,12 +1376,18 @@ namespace CalvaVan
         }
 
         /// <summary>
-        /// Reference identity is tried first, so duplicate entries of the same track resolve to the
-        /// exact instance. Only then does it fall back to the first entry whose Id and AudioUrl
-        /// match, ignoring case.
+        /// Reference identity is tried first, the current slot before the others, so the same
+        /// track queued twice resolves to the entry that is playing. Only then does it fall back to
+        /// the first entry whose Id and AudioUrl match, ignoring case.
         /// </summary>
         private bool TryFindQueueTrackIndex(LibraryTrack track, out int index)
         {
+            if (_currentIndex >= 0 && _currentIndex < _queue.Count && ReferenceEquals(_queue[_currentIndex], track))
+            {
+                index = _currentIndex;
+                return true;
+            }
+
             for (var i = 0; i < _queue.Count; i++)
             {
                 if (ReferenceEquals(_queue[i], track))

@@ -145,8 +145,6 @@ module.exports = (app) => {
     app.json(res, 200, { id_user: user.id, identity: identity(user), conversations: listFor(user) });
   });
 
-  app.route('GET', `${base}/me/:u`, (req, res, ctx) => app.json(res, 200, { identity: identity(me(ctx)) }));
-
   app.route('GET', `${base}/conversations/:u`, (req, res, ctx) => app.json(res, 200, { conversations: listFor(me(ctx)) }));
 
   // Ascending by id: the newest page, or the page just before before_id.

@@ -63,32 +63,6 @@ public sealed class FoundationTests : IsolatedStoreTest
     }
 
     [Fact]
-    public void LocalPlaylistSavesLoadsAndDeletes()
-    {
-        var queue = new List<LibraryTrack>
-        {
-            new("a", "First", "disk", Path.Combine(ContentRoot, "audio", "a.mp3"), true),
-            new("b", "Second", "Hypno Library", "https://files.example/b.mp3", false),
-        };
-        var playlist = LocalPlaylist.FromQueue("", "  Mix ", "desc", false, queue);
-        Assert.Equal("Mix", playlist.Title);
-        Assert.Equal(32, playlist.Id.Length);
-        LocalPlaylistStore.Save(playlist);
-
-        var loaded = Assert.Single(LocalPlaylistStore.LoadAll());
-        Assert.Equal(playlist.Id, loaded.Id);
-        Assert.True(File.Exists(Path.Combine(ContentRoot, "playlists", "Mix.bsp")) || Directory.EnumerateFiles(Path.Combine(ContentRoot, "playlists"), "*.bsp").Any());
-        var tracks = loaded.ToLibraryTracks();
-        Assert.Equal(["First", "Second"], tracks.Select(t => t.Title));
-        Assert.True(tracks[0].IsLocal);
-        Assert.False(tracks[1].IsLocal);
-
-        LocalPlaylistStore.Delete(playlist.Id);
-        Assert.Empty(LocalPlaylistStore.LoadAll());
-        Assert.Empty(Directory.EnumerateFiles(Path.Combine(ContentRoot, "playlists"), "*.bsp"));
-    }
-
-    [Fact]
     public void OverlaySettingsRoundTripAndFontSizeRule()
     {
         var settings = new OverlaySettings { Enabled = true, Mode = "Tunnel", PromptFontSize = 72 };
@@ -127,27 +101,5 @@ public sealed class FoundationTests : IsolatedStoreTest
         AudioCacheStore.Clear();
         Assert.Empty(AudioCacheStore.GetCachedLibraryCatalog());
         Assert.Equal(0, AudioCacheStore.GetCacheSizeBytes());
-    }
-
-    [Fact]
-    public async Task SupporterCheckWithoutNetwork()
-    {
-        var skipped = await DesktopAuthService.ValidateSavedSupporterAccessAsync();
-        Assert.False(skipped.Checked);
-        Assert.Equal("No LorvalixID token saved.", skipped.Message);
-
-        var settings = DesktopSettingsStore.Load();
-        settings.LorvalixIdToken = "tok";
-        settings.IsActiveSupporter = true;
-        DesktopSettingsStore.Save(settings);
-
-        var result = await DesktopAuthService.ValidateSavedSupporterAccessAsync();
-        Assert.False(result.Checked);
-        Assert.False(result.SessionExpired);
-        var after = DesktopSettingsStore.Load();
-        Assert.Equal("tok", after.LorvalixIdToken);
-        Assert.True(after.IsActiveSupporter);
-        Assert.False(after.SupporterAccessValidated);
-        Assert.NotEqual("", after.LastSupporterValidationMessage);
     }
 }

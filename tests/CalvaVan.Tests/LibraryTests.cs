@@ -35,7 +35,8 @@ public sealed class LibraryTests : IsolatedStoreTest
             new("local:a", "Mine", "local", Path.Combine(ContentRoot, "audio", "a.mp3"), true),
             new("101", "First Drift", "Beginner", "https://files.example/101.wav", false),
         };
-        LocalPlaylistStore.Save(LocalPlaylist.FromQueue("", "Mix", "", true, queue));
+        var saved = LocalPlaylistStore.Save(LocalPlaylist.FromQueue("", "  Mix ", "", true, queue));
+        Assert.True(File.Exists(Path.Combine(ContentRoot, "playlists", "Mix-" + saved.Id[..8] + ".bsp")));
 
         var playlist = PlaylistViewModel.FromLocal(Assert.Single(LocalPlaylistStore.LoadAll()));
         var row = PlaylistRowViewModel.FromPlaylist(playlist, isExpanded: false);
@@ -47,6 +48,10 @@ public sealed class LibraryTests : IsolatedStoreTest
         Assert.Equal("Playlist: Mix | Track 2 | Online", tracks[1].Meta);
         Assert.True(playlist.Tracks[0].ToLibraryTrack().IsLocal);
         Assert.False(playlist.Tracks[1].ToLibraryTrack().IsLocal);
+
+        LocalPlaylistStore.Delete(saved.Id);
+        Assert.Empty(LocalPlaylistStore.LoadAll());
+        Assert.Empty(Directory.EnumerateFiles(Path.Combine(ContentRoot, "playlists"), "*.bsp"));
     }
 
     [Fact]
@@ -56,6 +61,8 @@ public sealed class LibraryTests : IsolatedStoreTest
         [
             new LibraryTrack("101", "First Drift", "Beginner", "https://files.example/101.wav", false),
             new LibraryTrack("501", "Night Garden", "creator", "https://files.example/501.wav", false),
+            new LibraryTrack("BS-102", "Second Drift", "Beginner", "https://files.example/102.wav", false),
+            new LibraryTrack("CR-502", "Day Garden", "creator", "https://files.example/502.wav", false),
         ]);
         var playlist = LocalPlaylist.FromQueue("", "Mix", "", false,
         [
@@ -63,12 +70,16 @@ public sealed class LibraryTests : IsolatedStoreTest
             new("101", "First Drift", "Beginner", "https://files.example/101.wav", false),
             new("999", "Gone", "Beginner", "https://files.example/999.wav", false),
             new("501", "Night Garden", "creator", "https://files.example/501.wav", false),
+            // Catalogued without a numeric id (keyed by its code): the request carries integers.
+            new("BS-102", "Second Drift", "Beginner", "https://files.example/102.wav", false),
+            new("CR-502", "Day Garden", "creator", "https://files.example/502.wav", false),
         ]);
 
         var preview = CloudPlaylistPreview.Create(playlist);
         Assert.Equal(2, preview.IncludedCount);
         Assert.Equal(
-            ["Local file - stays on this device", "", "Not a registered HypnoLibrary track", ""],
+            ["Local file - stays on this device", "", "Not a registered HypnoLibrary track", "",
+             "Not a registered HypnoLibrary track", "Creator audio pairing is not supported online yet"],
             preview.Tracks.Select(t => t.Detail));
     }
 }

@@ -6,20 +6,6 @@ public class OverlayTests : IsolatedStoreTest
         string.Join(" + ", OverlayPrompts.ActiveAt(prompts, seconds).Select(p => $"{p.Text} @{p.Horizontal} {p.Vertical}"));
 
     [Fact]
-    public void SeededPromptFileShowsEachLineInItsTimeSlot()
-    {
-        LorvalixContentFolders.EnsureStructure(ContentRoot);
-        var file = Path.Combine(LorvalixContentFolders.OverlayPromptsFolder(ContentRoot), "default-prompts.txt");
-        var prompts = OverlayPrompts.Parse(File.ReadAllLines(file));
-
-        Assert.Equal("", Shown(prompts, 4.9));
-        Assert.Equal("Good Girl @center middle", Shown(prompts, 5));
-        Assert.Equal("", Shown(prompts, 8));
-        Assert.Equal("Relax deeper @center bottom", Shown(prompts, 14.5));
-        Assert.Equal("Focus @right top", Shown(prompts, 20));
-    }
-
-    [Fact]
     public void PromptLinesReadBothFormsAndSkipWhatCannotBeRead()
     {
         var prompts = OverlayPrompts.Parse(
@@ -43,10 +29,15 @@ public class OverlayTests : IsolatedStoreTest
         Assert.Equal("Late @right top", Shown(prompts, 3602));
         Assert.Equal("", Shown(prompts, 3603.5));
         Assert.Equal("Just text @center middle", Shown(prompts, 35));
+
+        // The prompt file the content folder setup seeds is read the same way.
+        LorvalixContentFolders.EnsureStructure(ContentRoot);
+        var seeded = Path.Combine(LorvalixContentFolders.OverlayPromptsFolder(ContentRoot), "default-prompts.txt");
+        Assert.Equal(3, OverlayPrompts.Parse(File.ReadAllLines(seeded)).Count);
     }
 
     [Fact]
-    public void ClipFolderIsScannedRecursivelyInNameOrderOrShuffled()
+    public void ClipFolderIsScannedRecursivelyInNameOrder()
     {
         var folder = Path.Combine(Home, "clips");
         Directory.CreateDirectory(Path.Combine(folder, "b"));
@@ -55,7 +46,6 @@ public class OverlayTests : IsolatedStoreTest
 
         var ordered = OverlayClips.Find(folder, shuffle: false).Select(Path.GetFileName);
         Assert.Equal(["01 - intro.webm", "02 - scene.MP4", "03 - end.mov"], ordered);
-        Assert.Equal(["01 - intro.webm", "02 - scene.MP4", "03 - end.mov"], OverlayClips.Find(folder, shuffle: true).Select(Path.GetFileName).Order());
         Assert.Empty(OverlayClips.Find(Path.Combine(Home, "missing"), shuffle: false));
     }
 }

@@ -11,6 +11,10 @@ public sealed class SettingsTests : IsolatedStoreTest
     [Fact]
     public async Task SignInSavesTokenAndRunsSupporterCheck()
     {
+        var skipped = await DesktopAuthService.ValidateSavedSupporterAccessAsync();
+        Assert.False(skipped.Checked);
+        Assert.Equal("No LorvalixID token saved.", skipped.Message);
+
         var earlier = DesktopSettingsStore.Load();
         earlier.IsActiveSupporter = true;
         earlier.SupporterStatus = "active";
@@ -64,7 +68,10 @@ public sealed class SettingsTests : IsolatedStoreTest
     public void MovingContentRootKeepsContentsAndSavesNewRoot()
     {
         LorvalixContentFolders.EnsureStructure(ContentRoot);
-        File.WriteAllText(Path.Combine(ContentRoot, "audio", "mine.mp3"), "audio");
+        var mine = Path.Combine(ContentRoot, "audio", "mine.mp3");
+        File.WriteAllText(mine, "audio");
+        OverlaySettingsStore.Save(new OverlaySettings { PromptFilePath = Path.Combine(ContentRoot, "overlay", "prompts", "default-prompts.txt") });
+        LocalPlaylistStore.Save(LocalPlaylist.FromQueue("", "Mix", "", false, [new LibraryTrack("local:" + mine, "Mine", "local", mine, true)]));
         var taken = Directory.CreateDirectory(Path.Combine(Home, "taken")).FullName;
 
         Assert.Throws<IOException>(() => LorvalixContentFolders.MoveRoot(taken));
@@ -76,5 +83,7 @@ public sealed class SettingsTests : IsolatedStoreTest
         Assert.Equal("audio", File.ReadAllText(Path.Combine(moved, "audio", "mine.mp3")));
         Assert.False(Directory.Exists(ContentRoot));
         Assert.Equal(moved, DesktopSettingsStore.Load().ContentRootFolder);
+        Assert.True(File.Exists(OverlaySettingsStore.Load().PromptFilePath));
+        Assert.Equal("audio", File.ReadAllText(Assert.Single(Assert.Single(LocalPlaylistStore.LoadAll()).ToLibraryTracks()).AudioUrl));
     }
 }
