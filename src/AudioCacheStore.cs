@@ -101,27 +101,31 @@ public static class AudioCacheStore
 
     public static void SaveLibraryCatalog(IEnumerable<LibraryTrack> tracks)
     {
-        var state = LoadContainer();
-        state.Index.LibraryCatalog = tracks
-            .Where(track => !track.IsLocal && (!string.IsNullOrWhiteSpace(track.AudioUrl) || track.IsLocked))
-            .Select(track => new AudioCatalogEntry
-            {
-                Id = track.Id,
-                Title = track.Title,
-                Source = track.Source,
-                AudioUrl = track.AudioUrl,
-                MetaOverride = track.Meta,
-                SideLabel = track.SideLabel,
-                IsLocked = track.IsLocked,
-                CreatorSlug = track.CreatorSlug,
-                LockReason = track.LockReason
-            })
-            .GroupBy(entry => !string.IsNullOrWhiteSpace(entry.Id) ? entry.Id : (!string.IsNullOrWhiteSpace(entry.AudioUrl) ? entry.AudioUrl : entry.Title), StringComparer.OrdinalIgnoreCase)
-            .Select(group => group.First())
-            .OrderBy(entry => entry.Title)
-            .ToList();
-        state.Index.LibraryCatalogUpdatedAt = DateTimeOffset.UtcNow;
-        SaveContainerIndex(state);
+        // Load to save runs under the lock, so an entry that a download appends meanwhile is kept.
+        lock (Sync)
+        {
+            var state = LoadContainer();
+            state.Index.LibraryCatalog = tracks
+                .Where(track => !track.IsLocal && (!string.IsNullOrWhiteSpace(track.AudioUrl) || track.IsLocked))
+                .Select(track => new AudioCatalogEntry
+                {
+                    Id = track.Id,
+                    Title = track.Title,
+                    Source = track.Source,
+                    AudioUrl = track.AudioUrl,
+                    MetaOverride = track.Meta,
+                    SideLabel = track.SideLabel,
+                    IsLocked = track.IsLocked,
+                    CreatorSlug = track.CreatorSlug,
+                    LockReason = track.LockReason
+                })
+                .GroupBy(entry => !string.IsNullOrWhiteSpace(entry.Id) ? entry.Id : (!string.IsNullOrWhiteSpace(entry.AudioUrl) ? entry.AudioUrl : entry.Title), StringComparer.OrdinalIgnoreCase)
+                .Select(group => group.First())
+                .OrderBy(entry => entry.Title)
+                .ToList();
+            state.Index.LibraryCatalogUpdatedAt = DateTimeOffset.UtcNow;
+            SaveContainerIndex(state);
+        }
     }
 
     public static DateTimeOffset? GetLibraryCatalogUpdatedAt() => LoadContainer().Index.LibraryCatalogUpdatedAt;
@@ -130,10 +134,13 @@ public static class AudioCacheStore
 
     public static void SavePublicPlaylists(IEnumerable<ApiPlaylist> playlists)
     {
-        var state = LoadContainer();
-        state.Index.PublicPlaylists = playlists.ToList();
-        state.Index.PublicPlaylistsUpdatedAt = DateTimeOffset.UtcNow;
-        SaveContainerIndex(state);
+        lock (Sync)
+        {
+            var state = LoadContainer();
+            state.Index.PublicPlaylists = playlists.ToList();
+            state.Index.PublicPlaylistsUpdatedAt = DateTimeOffset.UtcNow;
+            SaveContainerIndex(state);
+        }
     }
 
     public static DateTimeOffset? GetPublicPlaylistsUpdatedAt() => LoadContainer().Index.PublicPlaylistsUpdatedAt;
@@ -171,23 +178,28 @@ public static class AudioCacheStore
             return track;
         }
 
-        var state = LoadContainer();
-        // Either the id key or the url key can match, so an entry cached under an older URL is
-        // still found by id.
-        var existingKey = BuildIndexKeys(track).FirstOrDefault(key => state.Index.Entries.ContainsKey(key));
-        if (existingKey != null)
+        // Each load that ends in a save holds the lock throughout, so two tracks resolved at once
+        // never write from the same stale end of the container.
+        lock (Sync)
         {
-            TouchIndexEntry(state.Index, existingKey);
-            SaveContainerIndex(state);
-            return CreateCachedTrack(track, existingKey);
-        }
+            var state = LoadContainer();
+            // Either the id key or the url key can match, so an entry cached under an older URL is
+            // still found by id.
+            var existingKey = BuildIndexKeys(track).FirstOrDefault(key => state.Index.Entries.ContainsKey(key));
+            if (existingKey != null)
+            {
+                TouchIndexEntry(state.Index, existingKey);
+                SaveContainerIndex(state);
+                return CreateCachedTrack(track, existingKey);
+            }
 
-        // Audio left as a loose file from the older folder layout is imported into the container
-        // instead of being downloaded again.
-        if (TryMigrateLegacyLooseFile(track, state, out var existingPrimaryKey))
-        {
-            SaveContainerIndex(state);
-            return CreateCachedTrack(track, existingPrimaryKey);
+            // Audio left as a loose file from the older folder layout is imported into the container
+            // instead of being downloaded again.
+            if (TryMigrateLegacyLooseFile(track, state, out var existingPrimaryKey))
+            {
+                SaveContainerIndex(state);
+                return CreateCachedTrack(track, existingPrimaryKey);
+            }
         }
 
         using var response = await Http.GetAsync(new Uri(track.AudioUrl), HttpCompletionOption.ResponseHeadersRead);
@@ -199,8 +211,13 @@ public static class AudioCacheStore
         var bytes = await response.Content.ReadAsByteArrayAsync();
         // The primary key is the id key when the track has an id, and otherwise the url key.
         var primaryKey = BuildIndexKeys(track).First();
-        AddEncryptedEntry(state, track, primaryKey, bytes, contentType);
-        SaveContainerIndex(state);
+        lock (Sync)
+        {
+            // Reloaded after the download, so entries appended by others meanwhile are kept.
+            var state = LoadContainer();
+            AddEncryptedEntry(state, track, primaryKey, bytes, contentType);
+            SaveContainerIndex(state);
+        }
         CacheChanged?.Invoke();
         return CreateCachedTrack(track, primaryKey);
     }
@@ -254,14 +271,16 @@ public static class AudioCacheStore
             }
         }
 
-        var state = LoadContainer();
-        if (!state.Index.Entries.TryGetValue(key, out var entry) || !File.Exists(state.Path))
-        {
-            return false;
-        }
-
         lock (Sync)
         {
+            // The index is loaded under the same lock that saves it, so the access-time save
+            // cannot cut off an entry appended after an earlier load.
+            var state = LoadContainer();
+            if (!state.Index.Entries.TryGetValue(key, out var entry) || !File.Exists(state.Path))
+            {
+                return false;
+            }
+
             byte[] encrypted;
             using (var cacheFile = new FileStream(state.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {

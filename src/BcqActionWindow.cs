@@ -31,6 +31,7 @@ public sealed class BcqActionWindow : Window
 	private static int _helpFontSize = 11;
 	private Button? _smallerHelpText;
 	private Button? _largerHelpText;
+	private int _blocksVersion;
 	/// <summary>
 	/// Every form is rebuilt into this panel. PopulateAsync clears it first, so repopulating after
 	/// an unblock does not stack duplicate rows.
@@ -310,9 +311,12 @@ public sealed class BcqActionWindow : Window
 	private async Task ShowBlocksAsync()
 	{
 		AddDescription("Blocked users cannot start direct chats with you.");
+		var version = ++_blocksVersion;
 		try
 		{
 			var blocks = await _client.GetBlocksAsync(_encodedUser, _token);
+			// A second Unblock repopulated the panel meanwhile; only the newest list is shown.
+			if (version != _blocksVersion) return;
 			if (blocks.Count == 0) { SetStatus("No blocked users."); AddStatus(); return; }
 			foreach (var block in blocks)
 			{

@@ -378,6 +378,10 @@ public sealed class BcqClient : IAsyncDisposable
             return;
         }
 
+        // A socket that lost its connection and is reconnecting is shut before its replacement is
+        // made, so it neither reconnects on its own nor raises events beside the new one.
+        _socket?.Dispose();
+
         // Dropping the "/api" suffix points the socket at the host root, since the socket endpoint
         // sits beside the REST API rather than under it.
         _socket = new SocketIO(

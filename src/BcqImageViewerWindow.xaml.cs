@@ -72,8 +72,10 @@ public partial class BcqImageViewerWindow : Window
             var root = DesktopSettingsStore.Load().ContentRootFolder;
             var downloads = Path.Combine(string.IsNullOrWhiteSpace(root) ? "C:\\content" : root, "downloads");
             Directory.CreateDirectory(downloads);
-            // GetFileName keeps only the last path segment of the sender's name.
-            var filename = Path.GetFileName(_attachment.FileName ?? "bcq-image");
+            // GetFileName keeps only the last path segment of the sender's name; an empty segment
+            // falls back to a fixed name.
+            var filename = Path.GetFileName(_attachment.FileName ?? "");
+            if (string.IsNullOrWhiteSpace(filename)) filename = "bcq-image";
             var path = Path.Combine(downloads, filename);
             using var client = new HttpClient(); await File.WriteAllBytesAsync(path, await client.GetByteArrayAsync(_attachment.PublicUrl)); StatusText.Text = "Download complete."; OpenFolderButton.IsEnabled = true; OpenFolderButton.Opacity = 1;
         }

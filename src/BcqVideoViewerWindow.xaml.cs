@@ -132,8 +132,10 @@ public partial class BcqVideoViewerWindow : Window
             var dir = Path.Combine(string.IsNullOrWhiteSpace(root) ? "C:\\content" : root, "downloads");
             Directory.CreateDirectory(dir);
             // GetFileName keeps only the last path segment, so a name like "..\x.mp4" is saved as
-            // "x.mp4" inside the downloads folder. An existing file with that name is overwritten.
-            var path = Path.Combine(dir, Path.GetFileName(_attachment.FileName ?? "bcq-video.mp4"));
+            // "x.mp4" inside the downloads folder, and an empty segment falls back to a fixed name.
+            // An existing file with that name is overwritten.
+            var filename = Path.GetFileName(_attachment.FileName ?? "");
+            var path = Path.Combine(dir, string.IsNullOrWhiteSpace(filename) ? "bcq-video.mp4" : filename);
             using var http = new HttpClient();
             var bytes = await http.GetByteArrayAsync(_attachment.OpenUrl);
             await File.WriteAllBytesAsync(path, bytes);

@@ -91,6 +91,7 @@ public partial class LauncherWindow : Window
             LogText.Text = "";
         }
 
+        WinampPlayerWindow? player = null;
         try
         {
             // The log callback can run off the UI thread because the service uses
@@ -100,10 +101,10 @@ public partial class LauncherWindow : Window
             var onlineScripts = result.Data as BackendScriptInfo[];
             var library = PlayerLibraryService.LoadFromBackendScripts(onlineScripts ?? Array.Empty<BackendScriptInfo>());
             var uiHandle = new WindowInteropHelper(this).Handle;
-            var player = new WinampPlayerWindow(library);
+            player = new WinampPlayerWindow(library);
             player.ShowForDockHost(this);
-            // The launcher hides once the player is shown and is shown again on failure, so the
-            // user can retry.
+            // The launcher hides once the player is shown and is shown again on failure, with the
+            // player closed, so the user can retry.
             Hide();
             Trace.WriteLine("MainWindow: about to Show");
             player.Show();
@@ -132,6 +133,7 @@ public partial class LauncherWindow : Window
             {
                 StatusText.Text = "Could not launch player";
                 LogText.Text = result.Message + Environment.NewLine + debug;
+                player.Close();
                 Show();
             }
         }
@@ -139,6 +141,7 @@ public partial class LauncherWindow : Window
         {
             StatusText.Text = "Could not launch player";
             LogText.Text = ex.GetType().Name + ": " + ex.Message;
+            player?.Close();
             Show();
         }
         finally

@@ -82,6 +82,7 @@ namespace CalvaVan
             Dispatcher.Invoke(() =>
             {
                 LoadCachedAudioTracks();
+                RebuildTrackSource();
                 ApplyFilter();
                 UpdateFilterButtonStates();
             });

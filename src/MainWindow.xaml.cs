@@ -586,7 +586,7 @@ public partial class MainWindow : Window
         PhoneScreen.CornerRadius = new CornerRadius(isTablet ? 10 : 14);
         PhonePanel.Margin = isTablet ? new Thickness(4, 14, 4, 0) : new Thickness(4, 14, 4, 0);
         // The tablet frame always uses 0.92 zoom; phone uses the selected zoom level. Navigate
-        // resets the zoom to the phone level on every load.
+        // applies the same choice on every load.
         Browser.ZoomFactor = isTablet ? 0.92 : _zoomLevels[_zoomIndex];
         ApplyDeviceButtonState();
     }
@@ -1005,9 +1005,9 @@ public partial class MainWindow : Window
     private void SavePhoneFavorite_Click(object sender, RoutedEventArgs e)
     {
         // With the URL menu open the typed text is saved; otherwise the browser's current address,
-        // which may still hold the cache-busting parameter.
+        // without the cache-busting parameter that Navigate added.
         var rawUrl = _showUrlMenu ? PhoneUrlTextBox.Text : Browser.Source?.ToString() ?? "";
-        var url = NormalizePhoneUrl(rawUrl);
+        var url = NormalizePhoneUrl(System.Text.RegularExpressions.Regex.Replace(rawUrl, @"[?&]desktop_cache=\d+(?=#|$)", ""));
         if (string.IsNullOrWhiteSpace(url))
         {
             StatusText.Text = "Open or type a URL first.";
@@ -1139,7 +1139,7 @@ public partial class MainWindow : Window
 
         try
         {
-            Browser.ZoomFactor = _zoomLevels[_zoomIndex];
+            Browser.ZoomFactor = _deviceFrameMode == DeviceFrameMode.Tablet ? 0.92 : _zoomLevels[_zoomIndex];
             // The Uri constructor throws on malformed text; the catch shows that as a status
             // message.
             Browser.Source = new Uri(AddPhoneCacheBuster(url));
@@ -1153,7 +1153,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Only hosts ending in zalrimex.com get a desktop_cache=&lt;unix seconds&gt; parameter, so
     /// each load bypasses the cache. The parameter is joined with "&amp;" when a query is already
-    /// present.
+    /// present, and goes before any fragment.
     /// </summary>
     private static string AddPhoneCacheBuster(string url)
     {
@@ -1164,7 +1164,8 @@ public partial class MainWindow : Window
         }
 
         var separator = string.IsNullOrEmpty(uri.Query) ? "?" : "&";
-        return $"{url}{separator}desktop_cache={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
+        var fragmentStart = url.IndexOf('#');
+        return url.Insert(fragmentStart < 0 ? url.Length : fragmentStart, $"{separator}desktop_cache={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}");
     }
 
     private void SampleAudio_Click(object sender, RoutedEventArgs e)

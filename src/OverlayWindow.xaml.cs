@@ -34,6 +34,9 @@ public partial class OverlayWindow : Window
         // Saving is debounced: each edit restarts the 750 ms timer, so a slider drag commits once,
         // after the user pauses, while previews apply on every change.
         _saveTimer.Tick += (_, _) => { _saveTimer.Stop(); CommitCurrentSettings(); };
+        // An edit still waiting for the timer is saved when the panel closes: the player holds its
+        // preview then, unless a reset or load has replaced it since.
+        Closing += (_, _) => { if (_saveTimer.IsEnabled) { _saveTimer.Stop(); _playerWindow.SaveOverlaySettings(_playerWindow.GetOverlaySettings()); } };
         // The toast hides itself 1.4 s after the last non-sticky status; error messages pass
         // keepVisible and stay until replaced.
         _statusTimer.Tick += (_, _) => { _statusTimer.Stop(); StatusToast.Visibility = Visibility.Collapsed; StatusText.Text = ""; };

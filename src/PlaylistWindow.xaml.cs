@@ -28,6 +28,7 @@ public partial class PlaylistWindow : Window
         InitializeComponent();
         _playerWindow = playerWindow;
         PlaylistList.ItemsSource = _rows;
+        Closed += (_, _) => _http.Dispose();
         LoadCachedPublicPlaylists();
     }
 
@@ -182,6 +183,8 @@ public partial class PlaylistWindow : Window
         if (_playerWindow == null ||
             !await _playerWindow.EnsureActiveSupporterSessionAccessAsync())
         {
+            // The user may have switched modes while the check ran; that mode's list stays.
+            if (_mode != PlaylistMode.PrivateOnline) return;
             _playlists.Clear();
             RebuildRows();
             UpdateModeButtons();
@@ -197,6 +200,7 @@ public partial class PlaylistWindow : Window
             EmptyStateText.Visibility = Visibility.Visible;
             var playlists = await SendToFirstAvailableEndpointAsync<List<ApiPlaylist>>(
                 HttpMethod.Get, "owner_id=me&include_tracks=true", token, null);
+            if (_mode != PlaylistMode.PrivateOnline) return;
             _playlists.Clear();
             _playlists.AddRange(playlists.Select(PlaylistViewModel.FromApi));
             RebuildRows();
@@ -204,6 +208,7 @@ public partial class PlaylistWindow : Window
         }
         catch (Exception ex)
         {
+            if (_mode != PlaylistMode.PrivateOnline) return;
             _rows.Clear();
             EmptyStateText.Text = $"Online playlist load failed:\n{ex.Message}";
             EmptyStateText.Visibility = Visibility.Visible;
@@ -477,7 +482,9 @@ public partial class PlaylistWindow : Window
         EmptyStateText.Visibility = Visibility.Visible;
         EmptyStateText.Text = _mode switch
         {
-            PlaylistMode.PrivateOnline => "You need to be logged in with LorvalixID to get your online scripts.",
+            PlaylistMode.PrivateOnline => string.IsNullOrWhiteSpace(DesktopSettingsStore.Load().LorvalixIdToken)
+                ? "You need to be logged in with LorvalixID to get your online scripts."
+                : "No private online playlists found.",
             PlaylistMode.PrivateDisk => $"Saved queues will end up here:\n{GetPlaylistFolder()}",
             _ => "No public playlists found.",
         };

@@ -46,6 +46,7 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
   };
   Closed += delegate {
    _generatedPreviewWindow?.Close();
+   _previewTimer.Stop();
   };
   AddDefaultRows();
   UpdateTotalTime();
@@ -124,6 +125,8 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
 
  private void Sort_Click(object sender, System.Windows.RoutedEventArgs e) {
   List<PromptBuilderLine> sortedRows = [.. Rows.OrderBy((row) => ParseTime(row.Start)).ThenBy((row) => ParseTime(row.End))];
+  // Clear reports no old items, so the rows' handlers are removed here before they are re-added.
+  sortedRows.ForEach((row) => row.PropertyChanged -= Row_PropertyChanged);
   Rows.Clear();
   foreach (PromptBuilderLine row in sortedRows) {
    Rows.Add(row);

@@ -289,11 +289,13 @@ namespace CalvaVan
             var progress = new Progress<OperationProgress>(progressWindow.SetProgress);
             progressWindow.Show();
             ArrangeChildWindows();
+            // The export runs on a worker thread with a copy of the queue taken here, so queue edits
+            // during an export neither race it nor change the bundle.
+            var queue = _queue.ToList();
+            var currentIndex = _currentIndex;
             try
             {
-                // The export runs on a worker thread with the live queue, so queue edits during an
-                // export are read concurrently.
-                await Task.Run(() => LorvalixSessionBundleExporter.Export(exportPath, title, description, _queue, _currentIndex, _overlaySettings, progress, exportCancellation.Token));
+                await Task.Run(() => LorvalixSessionBundleExporter.Export(exportPath, title, description, queue, currentIndex, _overlaySettings, progress, exportCancellation.Token));
             }
             catch (OperationCanceledException)
             {
@@ -1598,8 +1600,9 @@ namespace CalvaVan
         private async void SendTrackToWave(LibraryTrack track)
         {
             // Bumping the version here makes any background caching still running for an earlier
-            // track stop before it updates the status or prompt.
-            _audioPrepareVersion++;
+            // track stop before it updates the status or prompt, and a later send or load makes
+            // this one drop its track when its fetch ends.
+            var version = ++_audioPrepareVersion;
             // If the web view is not ready yet, the track is kept as pending, and the next play
             // sends it.
             if (!_waveReady || WaveView.CoreWebView2 == null)
@@ -1624,6 +1627,11 @@ namespace CalvaVan
             }
             catch (Exception ex)
             {
+                if (version != _audioPrepareVersion)
+                {
+                    return;
+                }
+
                 SetStatus("ERROR");
                 UpdateWavePrompt("Audio cache failed");
                 TrackMeta.Text = "Could not cache audio: " + ex.Message;
@@ -1632,11 +1640,17 @@ namespace CalvaVan
                 return;
             }
 
+            if (version != _audioPrepareVersion)
+            {
+                return;
+            }
+
             string audioUrl = GetWavePlayableUrl(playableTrack);
 
             if (string.IsNullOrWhiteSpace(audioUrl))
             {
                 SetStatus("NO URL");
+                SetAudioLoading(false);
                 return;
             }
 
@@ -2169,8 +2183,16 @@ namespace CalvaVan
                 return;
             }
 
-            _desktopOverlayWindow = new DesktopFractalOverlayWindow();
-            _desktopOverlayWindow.Closed += (_, _) => _desktopOverlayWindow = null;
+            var overlay = new DesktopFractalOverlayWindow();
+            _desktopOverlayWindow = overlay;
+            // An older overlay that finishes closing later leaves the newer one in the field.
+            overlay.Closed += (_, _) =>
+            {
+                if (_desktopOverlayWindow == overlay)
+                {
+                    _desktopOverlayWindow = null;
+                }
+            };
             _desktopOverlayWindow.Show();
             BringLauncherToFront();
         }
