@@ -782,7 +782,7 @@ public static class AudioCacheStore
         var value = useStableId && !string.IsNullOrWhiteSpace(track.Id) ? track.Id : track.AudioUrl;
         // The first 16 hex characters of the SHA-256 are kept, matching the names the older
         // loose-file layout used.
-        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value)))[..AesTagSize].ToLowerInvariant();
+        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value)))[..16].ToLowerInvariant();
         return $"{SafeFileName(track.Title)}-{hash}{extension}";
     }
 
