@@ -766,7 +766,7 @@ public static class AudioCacheStore
     private static string GetContentRoot()
     {
         var configured = DesktopSettingsStore.Load().ContentRootFolder;
-        return string.IsNullOrWhiteSpace(configured) ? "C:\\content" : configured;
+        return string.IsNullOrWhiteSpace(configured) ? LorvalixContentFolders.DefaultRoot : configured;
     }
 
     private static string BuildLegacyCacheFileName(LibraryTrack track, Uri uri, bool useStableId)

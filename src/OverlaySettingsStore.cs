@@ -32,7 +32,7 @@ public static class OverlaySettingsStore
             // under "C:\content" when none is set.
             var settings = DesktopSettingsStore.Load();
             var root = string.IsNullOrWhiteSpace(settings.ContentRootFolder)
-                ? "C:\\content"
+                ? LorvalixContentFolders.DefaultRoot
                 : settings.ContentRootFolder;
             LorvalixContentFolders.EnsureStructure(root);
             return Path.Combine(LorvalixContentFolders.OverlayFolder(root), "_default.bso");

@@ -324,7 +324,7 @@ public partial class OverlayWindow : Window
         // A blank content root falls back to C:\content, as in the prompt and import paths.
         var contentRoot = DesktopSettingsStore.Load().ContentRootFolder;
         if (string.IsNullOrWhiteSpace(contentRoot))
-            contentRoot = @"C:\content";
+            contentRoot = LorvalixContentFolders.DefaultRoot;
 
         var dialog = new OpenFolderDialog
         {
@@ -347,7 +347,7 @@ public partial class OverlayWindow : Window
     {
         var contentRoot = DesktopSettingsStore.Load().ContentRootFolder;
         if (string.IsNullOrWhiteSpace(contentRoot))
-            contentRoot = @"C:\content";
+            contentRoot = LorvalixContentFolders.DefaultRoot;
 
         LorvalixContentFolders.EnsureStructure(contentRoot);
         var dialog = new OpenFileDialog
@@ -375,7 +375,7 @@ public partial class OverlayWindow : Window
     {
         var contentRoot = DesktopSettingsStore.Load().ContentRootFolder;
         if (string.IsNullOrWhiteSpace(contentRoot))
-            contentRoot = @"C:\content";
+            contentRoot = LorvalixContentFolders.DefaultRoot;
 
         LorvalixContentFolders.EnsureStructure(contentRoot);
         var destinationFolder = destinationFolderFactory(contentRoot);

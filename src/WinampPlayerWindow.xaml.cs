@@ -420,7 +420,7 @@ namespace CalvaVan
         {
             var configured = DesktopSettingsStore.Load().ContentRootFolder;
             return string.IsNullOrWhiteSpace(configured)
-                ? "C:\\content"
+                ? LorvalixContentFolders.DefaultRoot
                 : configured;
         }
 
