@@ -438,7 +438,7 @@ public static class AudioCacheStore
         var tempPath = state.Path + ".tmp";
         DeleteIfExists(tempPath);
 
-        var compactedIndex = new AudioSwapIndex
+        var compactedIndex = new AudioContainerIndex
         {
             Version = state.Index.Version,
             ProtectedKey = state.Index.ProtectedKey,
@@ -551,7 +551,7 @@ public static class AudioCacheStore
             state.DataEndOffset = file.Position;
         }
 
-        var entry = new AudioSwapEntry
+        var entry = new AudioContainerEntry
         {
             Offset = offset,
             Length = encrypted.Length,
@@ -584,7 +584,7 @@ public static class AudioCacheStore
         var root = GetContentRoot();
         LorvalixContentFolders.EnsureStructure(root);
         var path = Path.Combine(root, ContainerFileName);
-        var index = new AudioSwapIndex();
+        var index = new AudioContainerIndex();
         long dataEnd = 0;
 
         if (!File.Exists(path))
@@ -625,7 +625,7 @@ public static class AudioCacheStore
             stream.Position = indexStart;
             var indexBytes = new byte[indexLength];
             stream.ReadExactly(indexBytes);
-            index = JsonSerializer.Deserialize<AudioSwapIndex>(Encoding.UTF8.GetString(indexBytes), JsonOptions) ?? new AudioSwapIndex();
+            index = JsonSerializer.Deserialize<AudioContainerIndex>(Encoding.UTF8.GetString(indexBytes), JsonOptions) ?? new AudioContainerIndex();
             // New audio is appended at dataEnd, so the old index bytes get overwritten and the
             // index is rewritten after the data.
             dataEnd = indexStart;
@@ -659,7 +659,7 @@ public static class AudioCacheStore
         }
     }
 
-    private static byte[] GetOrCreateKey(AudioSwapIndex index)
+    private static byte[] GetOrCreateKey(AudioContainerIndex index)
     {
         // The key is generated lazily. The new key is persisted only when the caller later saves
         // the index, so encrypting without saving would leave data unreadable.
@@ -700,7 +700,7 @@ public static class AudioCacheStore
         return meta.Contains("cached", StringComparison.OrdinalIgnoreCase) ? meta : $"{meta} | Cached";
     }
 
-    private static void TouchIndexEntry(AudioSwapIndex index, string key)
+    private static void TouchIndexEntry(AudioContainerIndex index, string key)
     {
         if (index.Entries.TryGetValue(key, out var entry))
         {
@@ -720,7 +720,7 @@ public static class AudioCacheStore
         return IsStandardLibrarySource(track.Source);
     }
 
-    private static bool IsPermanentCacheEntry(AudioSwapEntry entry)
+    private static bool IsPermanentCacheEntry(AudioContainerEntry entry)
     {
         return entry.IsPermanent || IsStandardLibrarySource(entry.Source);
     }
@@ -731,7 +731,7 @@ public static class AudioCacheStore
         return normalized is "beginner" or "advanced" or "expert";
     }
 
-    private static HashSet<string> BuildPermanentCatalogKeys(AudioSwapIndex index)
+    private static HashSet<string> BuildPermanentCatalogKeys(AudioContainerIndex index)
     {
         var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var entry in index.LibraryCatalog.Where(entry => IsStandardLibrarySource(entry.Source)))

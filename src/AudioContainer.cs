@@ -8,7 +8,7 @@ namespace CalvaVan;
 /// Root index of the audio container; one instance holds the per-entry records and the cached
 /// catalog and playlist lists with their refresh times.
 /// </summary>
-public sealed class AudioSwapIndex
+public sealed class AudioContainerIndex
 {
     public int Version { get; set; } = 2;
     public string ProtectedKey { get; set; } = "";
@@ -16,8 +16,8 @@ public sealed class AudioSwapIndex
     /// Entries are keyed case-insensitively, so two keys differing only in letter case map to the
     /// same entry.
     /// </summary>
-    public Dictionary<string, AudioSwapEntry> Entries { get; set; } =
-        new Dictionary<string, AudioSwapEntry>(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, AudioContainerEntry> Entries { get; set; } =
+        new Dictionary<string, AudioContainerEntry>(StringComparer.OrdinalIgnoreCase);
     public System.Collections.Generic.List<AudioCatalogEntry> LibraryCatalog { get; set; } = new();
     /// <summary>
     /// Null means the catalog has never been stored, as opposed to stored but empty.
@@ -47,7 +47,7 @@ public sealed class AudioCatalogEntry
 /// Location and metadata of one stored blob. Offset and Length describe where it sits in the
 /// container; PlainLength is the size before encryption.
 /// </summary>
-public sealed class AudioSwapEntry
+public sealed class AudioContainerEntry
 {
     public long Offset { get; set; }
     public int Length { get; set; }
@@ -70,9 +70,9 @@ public sealed class AudioSwapEntry
     /// Returns a field-by-field copy where only Offset changes, for when the blob sits at a new
     /// position but keeps the same bytes and metadata.
     /// </summary>
-    public AudioSwapEntry CopyWithOffset(long offset)
+    public AudioContainerEntry CopyWithOffset(long offset)
     {
-        return new AudioSwapEntry
+        return new AudioContainerEntry
         {
             Offset = offset,
             Length = Length,
