@@ -114,8 +114,7 @@ public partial class QueueWindow : Window
 
     private void ResizeThumb_DragDelta(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
     {
-        var height = Math.Clamp(Height + e.VerticalChange, MinHeight, 760);
-        Height = height;
+        Height = Math.Clamp(Height + e.VerticalChange, MinHeight, 760);
     }
 
     private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

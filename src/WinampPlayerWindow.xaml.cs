@@ -547,12 +547,11 @@ namespace CalvaVan
                 }
                 else
                 {
-                    var prepareTrack = track;
                     // Each background prepare records the version it started under. If a later
                     // load, play or reset has bumped the version by the time it finishes, it drops
                     // its result silently and leaves the newer state alone.
                     var version = ++_audioPrepareVersion;
-                    _ = PrepareTrackAudioAsync(prepareTrack, version);
+                    _ = PrepareTrackAudioAsync(track, version);
                 }
                 return;
             }
