@@ -70,7 +70,7 @@ public static class AudioCacheStore
                 Id: $"cache:{pair.Key}",
                 Title: string.IsNullOrWhiteSpace(entry.Title) ? "Cached hypnofile" : entry.Title,
                 Source: "cached",
-                AudioUrl: BuildCacheUrl(pair.Key),
+                AudioUrl: AudioCacheHttpServer.GetAudioUrl(pair.Key),
                 IsLocal: false,
                 Meta: "Online | Cached",
                 SideLabel: "cached",
@@ -358,8 +358,6 @@ public static class AudioCacheStore
         MemoryAudioOrder.Remove(node);
         MemoryAudioOrder.AddLast(node);
     }
-
-    public static string BuildCacheUrl(string key) => AudioCacheHttpServer.GetAudioUrl(key);
 
     public static void Clear()
     {
@@ -685,7 +683,7 @@ public static class AudioCacheStore
             track.Id,
             track.Title,
             "swap cache",
-            BuildCacheUrl(key),
+            AudioCacheHttpServer.GetAudioUrl(key),
             false,
             AppendCached(track.Meta),
             track.SideLabel,

@@ -2107,7 +2107,7 @@ namespace CalvaVan
             RefreshPlayPauseButton();
             if (!isPlaying || stopOverlayMedia)
             {
-                _desktopOverlayWindow?.StopPlaybackMedia();
+                _desktopOverlayWindow?.StopBackgroundMedia();
             }
             ApplyOverlayState();
         }
