@@ -70,7 +70,7 @@ public static class AudioCacheStore
                 Id: $"cache:{pair.Key}",
                 Title: string.IsNullOrWhiteSpace(entry.Title) ? "Cached hypnofile" : entry.Title,
                 Source: "cached",
-                AudioUrl: BuildCacheUrl(pair.Key),
+                AudioUrl: AudioCacheHttpServer.GetAudioUrl(pair.Key),
                 IsLocal: false,
                 Meta: "Online | Cached",
                 SideLabel: "cached",
@@ -359,8 +359,6 @@ public static class AudioCacheStore
         MemoryAudioOrder.AddLast(node);
     }
 
-    public static string BuildCacheUrl(string key) => AudioCacheHttpServer.GetAudioUrl(key);
-
     public static void Clear()
     {
         var root = GetContentRoot();
@@ -438,7 +436,7 @@ public static class AudioCacheStore
         var tempPath = state.Path + ".tmp";
         DeleteIfExists(tempPath);
 
-        var compactedIndex = new AudioSwapIndex
+        var compactedIndex = new AudioContainerIndex
         {
             Version = state.Index.Version,
             ProtectedKey = state.Index.ProtectedKey,
@@ -551,7 +549,7 @@ public static class AudioCacheStore
             state.DataEndOffset = file.Position;
         }
 
-        var entry = new AudioSwapEntry
+        var entry = new AudioContainerEntry
         {
             Offset = offset,
             Length = encrypted.Length,
@@ -584,7 +582,7 @@ public static class AudioCacheStore
         var root = GetContentRoot();
         LorvalixContentFolders.EnsureStructure(root);
         var path = Path.Combine(root, ContainerFileName);
-        var index = new AudioSwapIndex();
+        var index = new AudioContainerIndex();
         long dataEnd = 0;
 
         if (!File.Exists(path))
@@ -625,7 +623,7 @@ public static class AudioCacheStore
             stream.Position = indexStart;
             var indexBytes = new byte[indexLength];
             stream.ReadExactly(indexBytes);
-            index = JsonSerializer.Deserialize<AudioSwapIndex>(Encoding.UTF8.GetString(indexBytes), JsonOptions) ?? new AudioSwapIndex();
+            index = JsonSerializer.Deserialize<AudioContainerIndex>(Encoding.UTF8.GetString(indexBytes), JsonOptions) ?? new AudioContainerIndex();
             // New audio is appended at dataEnd, so the old index bytes get overwritten and the
             // index is rewritten after the data.
             dataEnd = indexStart;
@@ -659,7 +657,7 @@ public static class AudioCacheStore
         }
     }
 
-    private static byte[] GetOrCreateKey(AudioSwapIndex index)
+    private static byte[] GetOrCreateKey(AudioContainerIndex index)
     {
         // The key is generated lazily. The new key is persisted only when the caller later saves
         // the index, so encrypting without saving would leave data unreadable.
@@ -685,7 +683,7 @@ public static class AudioCacheStore
             track.Id,
             track.Title,
             "swap cache",
-            BuildCacheUrl(key),
+            AudioCacheHttpServer.GetAudioUrl(key),
             false,
             AppendCached(track.Meta),
             track.SideLabel,
@@ -700,7 +698,7 @@ public static class AudioCacheStore
         return meta.Contains("cached", StringComparison.OrdinalIgnoreCase) ? meta : $"{meta} | Cached";
     }
 
-    private static void TouchIndexEntry(AudioSwapIndex index, string key)
+    private static void TouchIndexEntry(AudioContainerIndex index, string key)
     {
         if (index.Entries.TryGetValue(key, out var entry))
         {
@@ -720,7 +718,7 @@ public static class AudioCacheStore
         return IsStandardLibrarySource(track.Source);
     }
 
-    private static bool IsPermanentCacheEntry(AudioSwapEntry entry)
+    private static bool IsPermanentCacheEntry(AudioContainerEntry entry)
     {
         return entry.IsPermanent || IsStandardLibrarySource(entry.Source);
     }
@@ -731,7 +729,7 @@ public static class AudioCacheStore
         return normalized is "beginner" or "advanced" or "expert";
     }
 
-    private static HashSet<string> BuildPermanentCatalogKeys(AudioSwapIndex index)
+    private static HashSet<string> BuildPermanentCatalogKeys(AudioContainerIndex index)
     {
         var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var entry in index.LibraryCatalog.Where(entry => IsStandardLibrarySource(entry.Source)))
@@ -766,7 +764,7 @@ public static class AudioCacheStore
     private static string GetContentRoot()
     {
         var configured = DesktopSettingsStore.Load().ContentRootFolder;
-        return string.IsNullOrWhiteSpace(configured) ? "C:\\content" : configured;
+        return string.IsNullOrWhiteSpace(configured) ? LorvalixContentFolders.DefaultRoot : configured;
     }
 
     private static string BuildLegacyCacheFileName(LibraryTrack track, Uri uri, bool useStableId)
@@ -782,7 +780,7 @@ public static class AudioCacheStore
         var value = useStableId && !string.IsNullOrWhiteSpace(track.Id) ? track.Id : track.AudioUrl;
         // The first 16 hex characters of the SHA-256 are kept, matching the names the older
         // loose-file layout used.
-        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value)))[..AesTagSize].ToLowerInvariant();
+        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value)))[..16].ToLowerInvariant();
         return $"{SafeFileName(track.Title)}-{hash}{extension}";
     }
 

@@ -420,7 +420,7 @@ namespace CalvaVan
         {
             var configured = DesktopSettingsStore.Load().ContentRootFolder;
             return string.IsNullOrWhiteSpace(configured)
-                ? "C:\\content"
+                ? LorvalixContentFolders.DefaultRoot
                 : configured;
         }
 
@@ -547,12 +547,11 @@ namespace CalvaVan
                 }
                 else
                 {
-                    var prepareTrack = track;
                     // Each background prepare records the version it started under. If a later
                     // load, play or reset has bumped the version by the time it finishes, it drops
                     // its result silently and leaves the newer state alone.
                     var version = ++_audioPrepareVersion;
-                    _ = PrepareTrackAudioAsync(prepareTrack, version);
+                    _ = PrepareTrackAudioAsync(track, version);
                 }
                 return;
             }
@@ -2108,7 +2107,7 @@ namespace CalvaVan
             RefreshPlayPauseButton();
             if (!isPlaying || stopOverlayMedia)
             {
-                _desktopOverlayWindow?.StopPlaybackMedia();
+                _desktopOverlayWindow?.StopBackgroundMedia();
             }
             ApplyOverlayState();
         }
