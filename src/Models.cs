@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace CalvaVan;
 /// <summary>
-/// <c>.bsess</c> ZIP package manifest at the root of the archive.
+/// <c>.bssession</c> ZIP package manifest at the root of the archive.
 /// </summary>
 /// <remarks>
 /// Version <see cref="Version"/> = 1: overlay, queue, and optional local media entries.
@@ -59,10 +59,10 @@ public sealed class LorvalixSessionTrack
 }
 /// <summary>Progress reported from background file work.</summary>
 public sealed record OperationProgress(double Percent, string Message);
-/// <summary>An imported <c>.bsess</c> with its manifest and tracks.</summary>
+/// <summary>An imported <c>.bssession</c> with its manifest and tracks.</summary>
 public sealed record ImportedLorvalixSession(LorvalixSessionManifest Manifest, List<LibraryTrack> Tracks);
 
-/// <summary>Human-readable detail for a <c>.bsess</c>.</summary>
+/// <summary>Human-readable detail for a <c>.bssession</c>.</summary>
 public sealed record LorvalixSessionContentDetails(
   string Summary,
   int TrackCount,
