@@ -629,7 +629,7 @@ namespace CalvaVan
         {
             var settings = DesktopSettingsStore.Load();
             var rootFolder = string.IsNullOrWhiteSpace(settings.ContentRootFolder)
-                ? "C:\\content"
+                ? LorvalixContentFolders.DefaultRoot
                 : settings.ContentRootFolder.Trim();
             return LorvalixContentFolders.AudioFolder(rootFolder);
         }

@@ -35,7 +35,7 @@ public static class LocalPlaylistStore
             // default folder.
             var settings = DesktopSettingsStore.Load();
             var root = string.IsNullOrWhiteSpace(settings.ContentRootFolder)
-                ? @"C:\content"
+                ? LorvalixContentFolders.DefaultRoot
                 : settings.ContentRootFolder.Trim();
             // Creates the folder structure on each access, so the Directory.Exists check in the
             // folder loader only fails if creation is undone in between.

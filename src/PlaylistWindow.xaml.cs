@@ -496,7 +496,7 @@ public partial class PlaylistWindow : Window
         // Falls back to a fixed root when no content folder is configured, so the empty-state text
         // always names some folder.
         var rootFolder = string.IsNullOrWhiteSpace(settings.ContentRootFolder)
-            ? @"C:\content"
+            ? LorvalixContentFolders.DefaultRoot
             : settings.ContentRootFolder.Trim();
         return LorvalixContentFolders.PlaylistsFolder(rootFolder);
     }
