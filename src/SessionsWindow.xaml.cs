@@ -219,9 +219,9 @@ public partial class SessionsWindow : Window
 
     private async void SessionList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        if (SessionList.SelectedItem is SessionViewModel { IsFolder: true })
+        if (SessionList.SelectedItem is SessionViewModel { IsFolder: true } folder)
         {
-            ToggleFolder((SessionViewModel)SessionList.SelectedItem);
+            ToggleFolder(folder);
             return;
         }
 
