@@ -534,9 +534,6 @@ public partial class PlaylistWindow : Window
         if (libraryTracks.Count == 0) { ModeText.Text = "Playlist has no playable tracks."; return; }
         if (_playerWindow == null) { ModeText.Text = "No player window attached."; return; }
 
-        // The player reference is captured before Close so it can still be used once this window
-        // is closed.
-        var player = _playerWindow;
         Close();
 
         // Disk playlists are reloaded from the store so the player gets the stored playlist; if it
@@ -545,14 +542,14 @@ public partial class PlaylistWindow : Window
         {
             var localPlaylist = LocalPlaylistStore.Get(playlist.LocalId);
             if (localPlaylist != null)
-                player.LoadLocalPlaylist(localPlaylist, autoPlay);
+                _playerWindow.LoadLocalPlaylist(localPlaylist, autoPlay);
         }
         else
         {
-            player.LoadQueue(libraryTracks, $"Playlist: {playlist.Title}", autoPlay);
+            _playerWindow.LoadQueue(libraryTracks, $"Playlist: {playlist.Title}", autoPlay);
         }
 
-        player.Activate();
+        _playerWindow.Activate();
     }
 
     private void DeletePlaylist_Click(object sender, RoutedEventArgs e)
