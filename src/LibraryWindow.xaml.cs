@@ -180,7 +180,7 @@ namespace CalvaVan
             }
         }
 
-        private async Task<(AudioFilesResponse? Payload, string Endpoint)> LoadAudioFilesFromFirstAvailableEndpoint()
+        private async Task<(AudioFilesResponse? Payload, string Source)> LoadAudioFilesFromFirstAvailableEndpoint()
         {
             var errors = new List<string>();
 
