@@ -180,7 +180,7 @@ namespace CalvaVan
             }
         }
 
-        private async Task<(AudioFilesResponse? Payload, string Endpoint)> LoadAudioFilesFromFirstAvailableEndpoint()
+        private async Task<(AudioFilesResponse? Payload, string Source)> LoadAudioFilesFromFirstAvailableEndpoint()
         {
             var errors = new List<string>();
 
@@ -629,7 +629,7 @@ namespace CalvaVan
         {
             var settings = DesktopSettingsStore.Load();
             var rootFolder = string.IsNullOrWhiteSpace(settings.ContentRootFolder)
-                ? "C:\\content"
+                ? LorvalixContentFolders.DefaultRoot
                 : settings.ContentRootFolder.Trim();
             return LorvalixContentFolders.AudioFolder(rootFolder);
         }
