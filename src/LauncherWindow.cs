@@ -1,10 +1,7 @@
 using System;
-using System.Collections.ObjectModel;
 using System.Diagnostics;
-using IOPath = System.IO.Path;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Interop;
 
 namespace CalvaVan;
 
@@ -14,7 +11,6 @@ public partial class LauncherWindow : Window
 
     public LauncherWindow()
     {
-        _ = new ObservableCollection<LibraryTrack>();
         InitializeComponent();
         Loaded += async (_, _) => await TryLaunchAsync();
     }
@@ -100,7 +96,6 @@ public partial class LauncherWindow : Window
             var debug = string.Join(Environment.NewLine, result.Debug);
             var onlineScripts = result.Data as BackendScriptInfo[];
             var library = PlayerLibraryService.LoadFromBackendScripts(onlineScripts ?? Array.Empty<BackendScriptInfo>());
-            var uiHandle = new WindowInteropHelper(this).Handle;
             player = new WinampPlayerWindow(library);
             player.ShowForDockHost(this);
             // The launcher hides once the player is shown and is shown again on failure, with the

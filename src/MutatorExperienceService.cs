@@ -5,7 +5,6 @@ public static class MutatorExperienceService
     public static async Task<OperationResult> LaunchPlayerAsync(Action<string>? log = null)
     {
         var debug = new List<string>();
-        var settings = DesktopSettingsStore.Load();
         var launch = MutatorLaunchService.ResolveToolLaunch(log);
         debug.Add("Backend launch: " + launch.FileName + " " + launch.Arguments);
         debug.Add("Cwd: " + launch.WorkingDirectory);
