@@ -69,8 +69,8 @@ public partial class LauncherWindow : Window
         var settings = DesktopSettingsStore.Load();
         // A missing backend type counts as "bs-ui"; only an exact "bs-mcp" after trimming selects
         // the MCP path.
-        var launchBackend = (settings.BackendType ?? "bs-ui").Trim() == "bs-mcp";
-        if (launchBackend)
+        var throughMcp = (settings.BackendType ?? "bs-ui").Trim() == "bs-mcp";
+        if (throughMcp)
         {
             StatusText.Text = "Starting BS-MCP and launching player...";
             // A port of 0 or below falls back to 1337 in this message.
