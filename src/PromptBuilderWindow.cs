@@ -62,8 +62,8 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
    }
   }
   if (e.NewItems != null) {
-   foreach (object item2 in e.NewItems) {
-    ((PromptBuilderLine)item2).PropertyChanged += Row_PropertyChanged;
+   foreach (object item in e.NewItems) {
+    ((PromptBuilderLine)item).PropertyChanged += Row_PropertyChanged;
    }
   }
   UpdateTotalTime();
@@ -230,8 +230,8 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
    return;
   }
   double currentSeconds = PreviewPlayer.Position.TotalSeconds;
-  double num = ((PreviewPlayer.NaturalDuration.HasTimeSpan) ? PreviewPlayer.NaturalDuration.TimeSpan.TotalSeconds : 0.0);
-  PreviewTimeText.Text = FormatTime(currentSeconds) + " / " + FormatTime(num);
+  double totalSeconds = ((PreviewPlayer.NaturalDuration.HasTimeSpan) ? PreviewPlayer.NaturalDuration.TimeSpan.TotalSeconds : 0.0);
+  PreviewTimeText.Text = FormatTime(currentSeconds) + " / " + FormatTime(totalSeconds);
   SetTimelinePlayhead(currentSeconds);
   UpdatePreviewOverlay(currentSeconds);
  }
@@ -241,13 +241,13 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
   if (timelineDuration <= 0.0) {
    return;
   }
-  double num = Math.Clamp(e.GetPosition(TimelineCanvas).X, 0.0, TimelineCanvas.ActualWidth) / Math.Max(1.0, TimelineCanvas.ActualWidth) * timelineDuration;
-  SetTimelinePlayhead(num);
+  double seconds = Math.Clamp(e.GetPosition(TimelineCanvas).X, 0.0, TimelineCanvas.ActualWidth) / Math.Max(1.0, TimelineCanvas.ActualWidth) * timelineDuration;
+  SetTimelinePlayhead(seconds);
   if (PreviewPlayer.Source != null) {
-   PreviewPlayer.Position = TimeSpan.FromSeconds(num);
+   PreviewPlayer.Position = TimeSpan.FromSeconds(seconds);
    UpdatePreviewPlaybackState();
   } else {
-   UpdatePreviewOverlay(num);
+   UpdatePreviewOverlay(seconds);
   }
  }
 
@@ -269,20 +269,20 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
   LorvalixContentFolders.EnsureStructure(contentRoot);
   string overlayFolder = LorvalixContentFolders.OverlayPromptsFolder(contentRoot);
   Directory.CreateDirectory(overlayFolder);
-  string text = SanitizeFileName(_generatedPreviewWindow?.FileName ?? "");
-  if (string.IsNullOrWhiteSpace(text)) {
-   text = "new-prompts.txt";
+  string fileName = SanitizeFileName(_generatedPreviewWindow?.FileName ?? "");
+  if (string.IsNullOrWhiteSpace(fileName)) {
+   fileName = "new-prompts.txt";
   }
-  if (!text.EndsWith(".txt", StringComparison.OrdinalIgnoreCase)) {
-   text += ".txt";
+  if (!fileName.EndsWith(".txt", StringComparison.OrdinalIgnoreCase)) {
+   fileName += ".txt";
   }
-  string source = (_generatedPreviewWindow?.PromptText ?? "").Trim();
-  if (string.IsNullOrWhiteSpace(source)) {
+  string promptText = (_generatedPreviewWindow?.PromptText ?? "").Trim();
+  if (string.IsNullOrWhiteSpace(promptText)) {
    StatusText.Text = "Nothing to save yet.";
    _generatedPreviewWindow?.SetStatus("Nothing to save yet.");
    return;
   }
-  string targetPath = System.IO.Path.Combine(overlayFolder, text);
+  string targetPath = System.IO.Path.Combine(overlayFolder, fileName);
   if (File.Exists(targetPath)) {
    MessageBoxResult result = MessageBox.Show(this, $"The prompt file already exists:{Environment.NewLine}{targetPath}{Environment.NewLine}{Environment.NewLine}Overwrite it?", "Overwrite prompt file?", MessageBoxButton.YesNo, MessageBoxImage.Warning);
    if (result != MessageBoxResult.Yes) {
@@ -291,7 +291,7 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
     return;
    }
   }
-  string fileText = source.Replace("\r\n", "\n").Replace('\r', '\n').TrimEnd() + Environment.NewLine;
+  string fileText = promptText.Replace("\r\n", "\n").Replace('\r', '\n').TrimEnd() + Environment.NewLine;
   File.WriteAllText(targetPath, fileText, Encoding.UTF8);
   int lineCount = fileText.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length;
   StatusText.Text = $"Saved {lineCount} prompt lines: {targetPath}";
@@ -364,8 +364,8 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
  }
 
  private void UpdateTotalTime() {
-  double value = Rows.Select((row) => ParseTime(row.End)).DefaultIfEmpty(0.0).Max();
-  TotalTimeText.Text = "Total: " + FormatTime(value);
+  double total = Rows.Select((row) => ParseTime(row.End)).DefaultIfEmpty(0.0).Max();
+  TotalTimeText.Text = "Total: " + FormatTime(total);
   TimelineRangeText.Text = FormatTime(GetTimelineDuration());
  }
 
@@ -446,8 +446,8 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
   if (!base.IsInitialized) {
    return;
   }
-  List<string> value = [.. Rows.Where((row) => !string.IsNullOrWhiteSpace(row.Text)).Select(BuildPromptLine).Where((line) => !string.IsNullOrWhiteSpace(line))];
-  _generatedPreviewWindow?.UpdateText(string.Join(Environment.NewLine, value));
+  List<string> lines = [.. Rows.Where((row) => !string.IsNullOrWhiteSpace(row.Text)).Select(BuildPromptLine).Where((line) => !string.IsNullOrWhiteSpace(line))];
+  _generatedPreviewWindow?.UpdateText(string.Join(Environment.NewLine, lines));
  }
 
  private void UpdatePreviewOverlay() {
@@ -516,8 +516,8 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
    return;
   }
   double workAreaRight = SystemParameters.WorkArea.Right;
-  double num = base.Left + base.ActualWidth + 8.0;
-  _generatedPreviewWindow.Left = ((num + _generatedPreviewWindow.Width <= workAreaRight) ? num : Math.Max(8.0, base.Left - _generatedPreviewWindow.Width - 8.0));
+  double rightSideLeft = base.Left + base.ActualWidth + 8.0;
+  _generatedPreviewWindow.Left = ((rightSideLeft + _generatedPreviewWindow.Width <= workAreaRight) ? rightSideLeft : Math.Max(8.0, base.Left - _generatedPreviewWindow.Width - 8.0));
   _generatedPreviewWindow.Top = base.Top;
  }
 
@@ -526,11 +526,11 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
   if (string.IsNullOrWhiteSpace(text)) {
    return 0.0;
   }
-  string[] array = text.Split(':');
-  double x;
-  double x2;
-  double x3;
-  return ((array.Length == 3 && double.TryParse(array[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x) && double.TryParse(array[1], NumberStyles.Float, CultureInfo.InvariantCulture, out x2) && double.TryParse(array[2], NumberStyles.Float, CultureInfo.InvariantCulture, out x3)) ? ((x * 3600.0) + (x2 * 60.0) + x3) : ((array.Length == 2 && double.TryParse(array[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x2) && double.TryParse(array[1], NumberStyles.Float, CultureInfo.InvariantCulture, out x3)) ? ((x2 * 60.0) + x3) : (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double x4) ? x4 : 0.0)));
+  string[] parts = text.Split(':');
+  double hours;
+  double minutes;
+  double seconds;
+  return ((parts.Length == 3 && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out hours) && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out minutes) && double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds)) ? ((hours * 3600.0) + (minutes * 60.0) + seconds) : ((parts.Length == 2 && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out minutes) && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds)) ? ((minutes * 60.0) + seconds) : (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double totalSeconds) ? totalSeconds : 0.0)));
  }
 
  private static string FormatTime(double totalSeconds) {
