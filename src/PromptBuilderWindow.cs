@@ -468,7 +468,6 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
   string normalized = (position ?? "center middle").ToLowerInvariant();
   PreviewPromptText.HorizontalAlignment = (normalized.Contains("left") ? System.Windows.HorizontalAlignment.Left : (normalized.Contains("right") ? System.Windows.HorizontalAlignment.Right : System.Windows.HorizontalAlignment.Center));
   PreviewPromptText.VerticalAlignment = (normalized.Contains("top") ? System.Windows.VerticalAlignment.Top : (normalized.Contains("bottom") ? System.Windows.VerticalAlignment.Bottom : System.Windows.VerticalAlignment.Center));
-  TextBlock previewPromptText = PreviewPromptText;
   TextAlignment textAlignment;
   switch (PreviewPromptText.HorizontalAlignment) {
    case System.Windows.HorizontalAlignment.Left: {
@@ -484,7 +483,7 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
     break;
    }
   }
-  previewPromptText.TextAlignment = textAlignment;
+  PreviewPromptText.TextAlignment = textAlignment;
  }
 
  private void ShowGeneratedPreview() {
