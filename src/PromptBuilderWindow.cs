@@ -265,7 +265,7 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
 
  private void Save_Click(object sender, System.Windows.RoutedEventArgs e) {
   DesktopSettings current = DesktopSettingsStore.Load();
-  string contentRoot = (string.IsNullOrWhiteSpace(current.ContentRootFolder) ? @"C:\content" : current.ContentRootFolder);
+  string contentRoot = (string.IsNullOrWhiteSpace(current.ContentRootFolder) ? LorvalixContentFolders.DefaultRoot : current.ContentRootFolder);
   LorvalixContentFolders.EnsureStructure(contentRoot);
   string overlayFolder = LorvalixContentFolders.OverlayPromptsFolder(contentRoot);
   Directory.CreateDirectory(overlayFolder);
@@ -300,7 +300,7 @@ public partial class PromptBuilderWindow : System.Windows.Window, System.Compone
 
  private void Import_Click(object sender, System.Windows.RoutedEventArgs e) {
   DesktopSettings current = DesktopSettingsStore.Load();
-  string contentRoot = (string.IsNullOrWhiteSpace(current.ContentRootFolder) ? @"C:\content" : current.ContentRootFolder);
+  string contentRoot = (string.IsNullOrWhiteSpace(current.ContentRootFolder) ? LorvalixContentFolders.DefaultRoot : current.ContentRootFolder);
   LorvalixContentFolders.EnsureStructure(contentRoot);
   OpenFileDialog openFileDialog = new OpenFileDialog {
    Title = "Import overlay prompt file",
