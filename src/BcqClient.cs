@@ -423,7 +423,7 @@ public sealed class BcqClient : IAsyncDisposable
     private async Task<T> GetAsync<T>(string path, string token)
     {
         using var request = CreateRequest(HttpMethod.Get, path, token);
-        using var response = await SendWithLocalFallbackAsync(request, path, token);
+        using var response = await _http.SendAsync(request);
         response.EnsureSuccessStatusCode();
         var payload = await response.Content.ReadFromJsonAsync<T>();
         // A body that is literally JSON null counts as an empty response and throws.
@@ -514,12 +514,6 @@ public sealed class BcqClient : IAsyncDisposable
             _ => "application/octet-stream",
         };
     }
-
-    private Task<HttpResponseMessage> SendWithLocalFallbackAsync(
-        HttpRequestMessage request,
-        string path,
-        string token)
-        => _http.SendAsync(request);
 
     /// <summary>
     /// The socket is disconnected before disposal so the server sees a clean close. Both HTTP
