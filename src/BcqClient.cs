@@ -484,10 +484,10 @@ public sealed class BcqClient : IAsyncDisposable
         // Paths are appended as they are, so each one must begin with "/". Path segments are not
         // escaped here, which is why callers pass an already encoded user.
         var request = new HttpRequestMessage(method, RemoteApi + path);
-        TrainerApiHeaders.Apply(request);
+        LorvalixApiHeaders.Apply(request.Headers);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         // Every REST request carries the same tenant header, alongside the bearer token and the
-        // shared trainer headers.
+        // shared ZalriMex API headers.
         request.Headers.Add("X-Tenant-Slug", "zalrimex");
         return request;
     }
