@@ -70,7 +70,7 @@ public partial class BcqImageViewerWindow : Window
         {
             StatusText.Text = "Downloading...";
             var root = DesktopSettingsStore.Load().ContentRootFolder;
-            var downloads = Path.Combine(string.IsNullOrWhiteSpace(root) ? "C:\\content" : root, "downloads");
+            var downloads = Path.Combine(string.IsNullOrWhiteSpace(root) ? LorvalixContentFolders.DefaultRoot : root, "downloads");
             Directory.CreateDirectory(downloads);
             // GetFileName keeps only the last path segment of the sender's name; an empty segment
             // falls back to a fixed name.
@@ -85,7 +85,7 @@ public partial class BcqImageViewerWindow : Window
     private void OpenFolder_Click(object sender, RoutedEventArgs e)
     {
         var root = DesktopSettingsStore.Load().ContentRootFolder;
-        var downloads = Path.Combine(string.IsNullOrWhiteSpace(root) ? "C:\\content" : root, "downloads");
+        var downloads = Path.Combine(string.IsNullOrWhiteSpace(root) ? LorvalixContentFolders.DefaultRoot : root, "downloads");
         Directory.CreateDirectory(downloads);
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(downloads) { UseShellExecute = true });
     }

@@ -129,7 +129,7 @@ public partial class BcqVideoViewerWindow : Window
         {
             StatusText.Text = "Downloading...";
             var root = DesktopSettingsStore.Load().ContentRootFolder;
-            var dir = Path.Combine(string.IsNullOrWhiteSpace(root) ? "C:\\content" : root, "downloads");
+            var dir = Path.Combine(string.IsNullOrWhiteSpace(root) ? LorvalixContentFolders.DefaultRoot : root, "downloads");
             Directory.CreateDirectory(dir);
             // GetFileName keeps only the last path segment, so a name like "..\x.mp4" is saved as
             // "x.mp4" inside the downloads folder, and an empty segment falls back to a fixed name.
@@ -152,7 +152,7 @@ public partial class BcqVideoViewerWindow : Window
     private void OpenFolder_Click(object sender, RoutedEventArgs e)
     {
         var root = DesktopSettingsStore.Load().ContentRootFolder;
-        var dir = Path.Combine(string.IsNullOrWhiteSpace(root) ? "C:\\content" : root, "downloads");
+        var dir = Path.Combine(string.IsNullOrWhiteSpace(root) ? LorvalixContentFolders.DefaultRoot : root, "downloads");
         Directory.CreateDirectory(dir);
         Process.Start(new ProcessStartInfo(dir) { UseShellExecute = true });
     }
