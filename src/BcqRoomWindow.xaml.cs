@@ -388,7 +388,6 @@ public partial class BcqRoomWindow : Window
                 _hasMoreMessages = false;
                 return;
             }
-            var anchor = oldest;
             // The page is reversed and each message is inserted at index zero, so the final order
             // matches the server order with the oldest at the top.
             foreach (var message in messages.Reverse())
@@ -405,7 +404,7 @@ public partial class BcqRoomWindow : Window
             // Scrolling back to the former oldest message keeps the view from staying at offset
             // zero, which would immediately fire another older-page load; deferring lets the list
             // lay out the inserted items first.
-            Dispatcher.BeginInvoke(() => MessageList.ScrollIntoView(anchor));
+            Dispatcher.BeginInvoke(() => MessageList.ScrollIntoView(oldest));
         }
         catch
         {
