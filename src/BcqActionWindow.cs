@@ -321,13 +321,13 @@ public sealed class BcqActionWindow : Window
 			foreach (var block in blocks)
 			{
 				var row = new Border { Background = new SolidColorBrush(Color.FromRgb(12, 9, 12)), BorderBrush = new SolidColorBrush(Color.FromArgb(170, 255, 20, 147)), BorderThickness = new Thickness(1), Padding = new Thickness(10, 8, 10, 8), Margin = new Thickness(0, 0, 0, 6) };
-				var row2 = new Grid(); row2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }); row2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+				var rowGrid = new Grid(); rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }); rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 				// After unblocking, the direct chat is reopened and handed to the caller, then the
 				// whole list is refetched so the unblocked row disappears.
 				var unblock = MakeButton("Unblock"); unblock.Width = 72; unblock.Click += async (_, _) => await RunAsync(async () => { await _client.UnblockAsync(_encodedUser, block.UserId, _token); if (block.Identity?.BcqNumber is > 0) { var conversation = await _client.OpenDirectAsync(_encodedUser, block.Identity.BcqNumber, _token); _conversationRestored?.Invoke(conversation); } await PopulateAsync(); });
-				Grid.SetColumn(unblock, 1); row2.Children.Add(unblock);
-				row2.Children.Add(new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { new TextBlock { Text = block.DisplayName, Foreground = Brushes.White, FontWeight = FontWeights.SemiBold, FontSize = 12 }, new TextBlock { Text = $"BCQ {block.Identity?.BcqNumber}", Foreground = new SolidColorBrush(Color.FromArgb(136, 255, 255, 255)), FontSize = 10, Margin = new Thickness(0, 2, 0, 0) } } });
-				row.Child = row2; _content.Children.Add(row);
+				Grid.SetColumn(unblock, 1); rowGrid.Children.Add(unblock);
+				rowGrid.Children.Add(new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { new TextBlock { Text = block.DisplayName, Foreground = Brushes.White, FontWeight = FontWeights.SemiBold, FontSize = 12 }, new TextBlock { Text = $"BCQ {block.Identity?.BcqNumber}", Foreground = new SolidColorBrush(Color.FromArgb(136, 255, 255, 255)), FontSize = 10, Margin = new Thickness(0, 2, 0, 0) } } });
+				row.Child = rowGrid; _content.Children.Add(row);
 			}
 			AddStatus();
 		}
