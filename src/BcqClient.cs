@@ -423,7 +423,7 @@ public sealed class BcqClient : IAsyncDisposable
     private async Task<T> GetAsync<T>(string path, string token)
     {
         using var request = CreateRequest(HttpMethod.Get, path, token);
-        using var response = await SendWithLocalFallbackAsync(request, path, token);
+        using var response = await _http.SendAsync(request);
         response.EnsureSuccessStatusCode();
         var payload = await response.Content.ReadFromJsonAsync<T>();
         // A body that is literally JSON null counts as an empty response and throws.
@@ -484,10 +484,10 @@ public sealed class BcqClient : IAsyncDisposable
         // Paths are appended as they are, so each one must begin with "/". Path segments are not
         // escaped here, which is why callers pass an already encoded user.
         var request = new HttpRequestMessage(method, RemoteApi + path);
-        TrainerApiHeaders.Apply(request);
+        LorvalixApiHeaders.Apply(request.Headers);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         // Every REST request carries the same tenant header, alongside the bearer token and the
-        // shared trainer headers.
+        // shared ZalriMex API headers.
         request.Headers.Add("X-Tenant-Slug", "zalrimex");
         return request;
     }
@@ -514,12 +514,6 @@ public sealed class BcqClient : IAsyncDisposable
             _ => "application/octet-stream",
         };
     }
-
-    private Task<HttpResponseMessage> SendWithLocalFallbackAsync(
-        HttpRequestMessage request,
-        string path,
-        string token)
-        => _http.SendAsync(request);
 
     /// <summary>
     /// The socket is disconnected before disposal so the server sees a clean close. Both HTTP
