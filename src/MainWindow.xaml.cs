@@ -225,7 +225,7 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
-    private async void AvatarButton_Click(object sender, RoutedEventArgs e)
+    private async void PanicHide_Click(object sender, RoutedEventArgs e)
     {
         await PanicHideAsync().ConfigureAwait(true);
     }
@@ -519,7 +519,7 @@ public partial class MainWindow : Window
     {
         Panel.Visibility = _isPanelOpen ? Visibility.Visible : Visibility.Collapsed;
         ApplyDeviceFrameMode();
-        AvatarButton.Content = "hide";
+        PanicHideButton.Content = "hide";
         ApplyPhoneToggleState();
         // The browser shows only in Phone mode with both the home and URL menus closed.
         var showPhoneScreen = _mode == CompanionMode.Phone && !_showHomeMenu && !_showUrlMenu;
