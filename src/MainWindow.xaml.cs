@@ -560,15 +560,13 @@ public partial class MainWindow : Window
         }
 
         var isTablet = _deviceFrameMode == DeviceFrameMode.Tablet;
-        var windowWidth = LauncherOpenWidth;
-        var windowHeight = LauncherOpenHeight;
         var panelHeight = isTablet ? TabletPanelHeight : PhonePanelHeight;
         var panelWidth = isTablet ? TabletPanelWidth : PhonePanelWidth;
 
         if (animate)
         {
-            Width = windowWidth;
-            Height = windowHeight;
+            Width = LauncherOpenWidth;
+            Height = LauncherOpenHeight;
             PositionBottomRight();
             AnimateDouble(Panel, FrameworkElement.WidthProperty, panelWidth);
             AnimateDouble(Panel, FrameworkElement.HeightProperty, panelHeight);
@@ -577,10 +575,10 @@ public partial class MainWindow : Window
         {
             // The panel size is set before the window width, with no animation; this is the path
             // used on load and on every panel state change.
-            Height = windowHeight;
+            Height = LauncherOpenHeight;
             Panel.Width = panelWidth;
             Panel.Height = panelHeight;
-            Width = windowWidth;
+            Width = LauncherOpenWidth;
         }
         Panel.CornerRadius = new CornerRadius(isTablet ? 20 : 28);
         PhoneScreen.CornerRadius = new CornerRadius(isTablet ? 10 : 14);
