@@ -737,7 +737,7 @@ public partial class MainWindow : Window
     /// The page is asked to leave fullscreen; its ContainsFullScreenElementChanged event then runs
     /// ExitBrowserFullscreen. The layout is restored directly only when the script throws.
     /// </summary>
-    private async System.Threading.Tasks.Task ExitBrowserFullscreenFromPageAsync()
+    private async Task ExitBrowserFullscreenFromPageAsync()
     {
         try
         {
@@ -758,7 +758,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async System.Threading.Tasks.Task PanicHideAsync()
+    private async Task PanicHideAsync()
     {
         // Fullscreen is left before hiding, so the saved layout and bounds are put back first and
         // the minimized window keeps its normal size.
@@ -837,7 +837,7 @@ public partial class MainWindow : Window
         ApplySideButtonState(ToolsModeButton, _toolsWindow is not null && _toolsWindow.IsLoaded && _toolsWindow.IsVisible);
     }
 
-    private async System.Threading.Tasks.Task RefreshOnlineSessionsBadgeAsync()
+    private async Task RefreshOnlineSessionsBadgeAsync()
     {
         try
         {
@@ -1312,7 +1312,7 @@ public partial class MainWindow : Window
     {
         PromptText.Text = text;
         PromptText.Visibility = Visibility.Visible;
-        await System.Threading.Tasks.Task.Delay(1800);
+        await Task.Delay(1800);
         PromptText.Visibility = Visibility.Collapsed;
     }
 }
