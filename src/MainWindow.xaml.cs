@@ -266,9 +266,9 @@ public partial class MainWindow : Window
     {
         // Checked before EnsurePlayerWindow, because afterwards the window always exists. A player
         // opened just for sessions starts with its own panes hidden.
-        var shouldHiddenOpen = _playerWindow is null || !_playerWindow.IsLoaded;
+        var openHidden = _playerWindow is null || !_playerWindow.IsLoaded;
         var playerWindow = EnsurePlayerWindow();
-        if (shouldHiddenOpen)
+        if (openHidden)
         {
             playerWindow.HidePlayerAndPanes(false);
         }
