@@ -225,7 +225,7 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
-    private async void AvatarButton_Click(object sender, RoutedEventArgs e)
+    private async void PanicHide_Click(object sender, RoutedEventArgs e)
     {
         await PanicHideAsync().ConfigureAwait(true);
     }
@@ -266,9 +266,9 @@ public partial class MainWindow : Window
     {
         // Checked before EnsurePlayerWindow, because afterwards the window always exists. A player
         // opened just for sessions starts with its own panes hidden.
-        var shouldHiddenOpen = _playerWindow is null || !_playerWindow.IsLoaded;
+        var openHidden = _playerWindow is null || !_playerWindow.IsLoaded;
         var playerWindow = EnsurePlayerWindow();
-        if (shouldHiddenOpen)
+        if (openHidden)
         {
             playerWindow.HidePlayerAndPanes(false);
         }
@@ -519,7 +519,7 @@ public partial class MainWindow : Window
     {
         Panel.Visibility = _isPanelOpen ? Visibility.Visible : Visibility.Collapsed;
         ApplyDeviceFrameMode();
-        AvatarButton.Content = "hide";
+        PanicHideButton.Content = "hide";
         ApplyPhoneToggleState();
         // The browser shows only in Phone mode with both the home and URL menus closed.
         var showPhoneScreen = _mode == CompanionMode.Phone && !_showHomeMenu && !_showUrlMenu;
@@ -560,15 +560,13 @@ public partial class MainWindow : Window
         }
 
         var isTablet = _deviceFrameMode == DeviceFrameMode.Tablet;
-        var windowWidth = LauncherOpenWidth;
-        var windowHeight = LauncherOpenHeight;
         var panelHeight = isTablet ? TabletPanelHeight : PhonePanelHeight;
         var panelWidth = isTablet ? TabletPanelWidth : PhonePanelWidth;
 
         if (animate)
         {
-            Width = windowWidth;
-            Height = windowHeight;
+            Width = LauncherOpenWidth;
+            Height = LauncherOpenHeight;
             PositionBottomRight();
             AnimateDouble(Panel, FrameworkElement.WidthProperty, panelWidth);
             AnimateDouble(Panel, FrameworkElement.HeightProperty, panelHeight);
@@ -577,10 +575,10 @@ public partial class MainWindow : Window
         {
             // The panel size is set before the window width, with no animation; this is the path
             // used on load and on every panel state change.
-            Height = windowHeight;
+            Height = LauncherOpenHeight;
             Panel.Width = panelWidth;
             Panel.Height = panelHeight;
-            Width = windowWidth;
+            Width = LauncherOpenWidth;
         }
         Panel.CornerRadius = new CornerRadius(isTablet ? 20 : 28);
         PhoneScreen.CornerRadius = new CornerRadius(isTablet ? 10 : 14);
@@ -739,7 +737,7 @@ public partial class MainWindow : Window
     /// The page is asked to leave fullscreen; its ContainsFullScreenElementChanged event then runs
     /// ExitBrowserFullscreen. The layout is restored directly only when the script throws.
     /// </summary>
-    private async System.Threading.Tasks.Task ExitBrowserFullscreenFromPageAsync()
+    private async Task ExitBrowserFullscreenFromPageAsync()
     {
         try
         {
@@ -760,7 +758,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async System.Threading.Tasks.Task PanicHideAsync()
+    private async Task PanicHideAsync()
     {
         // Fullscreen is left before hiding, so the saved layout and bounds are put back first and
         // the minimized window keeps its normal size.
@@ -839,7 +837,7 @@ public partial class MainWindow : Window
         ApplySideButtonState(ToolsModeButton, _toolsWindow is not null && _toolsWindow.IsLoaded && _toolsWindow.IsVisible);
     }
 
-    private async System.Threading.Tasks.Task RefreshOnlineSessionsBadgeAsync()
+    private async Task RefreshOnlineSessionsBadgeAsync()
     {
         try
         {
@@ -1314,7 +1312,7 @@ public partial class MainWindow : Window
     {
         PromptText.Text = text;
         PromptText.Visibility = Visibility.Visible;
-        await System.Threading.Tasks.Task.Delay(1800);
+        await Task.Delay(1800);
         PromptText.Visibility = Visibility.Collapsed;
     }
 }
